@@ -1,0 +1,9 @@
+namespace Lorvimex.EquipmentTest;
+
+public enum AccountAction
+{
+    None,
+    Profile,
+    Logout,
+    Forget
+}
