@@ -76,3 +76,59 @@ public sealed record DefectLabelData(
     string ScreenSize = "",
     string ScreenResolution = "",
     string MonitorInputs = "");
+
+public sealed record AgentPrintJob(int Id, int Copies, string Profile, DefectLabelData Label, List<DefectLabelData>? Labels);
+public sealed record AgentPollResult(bool Ok, AgentPrintJob? Job, string? Message);
+public sealed record ConnectedPrinterMatch(string ProfileKey, string Name);
+public sealed record NetworkPrinterConnection(bool DirectTcp, string Model, string Endpoint);
+
+/// <summary>
+/// Valida o endereço informado em "Usar IP": um IP (porta 9100 por padrão) é consultado por TCP,
+/// um caminho \\computador\impressora fica com a fila do Windows.
+/// </summary>
+public static class NetworkPrinterProbe
+{
+    private const int DefaultPort = 9100;
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(3);
+
+    public static async Task<NetworkPrinterConnection> ProbeAsync(string address, string profileName)
+    {
+        var text = (address ?? string.Empty).Trim();
+        if (text.Length == 0) throw new InvalidOperationException("Informe o IP ou o caminho da impressora.");
+        if (text.StartsWith(@"\\", StringComparison.Ordinal))
+        {
+            if (text.Trim('\\').Split('\\', StringSplitOptions.RemoveEmptyEntries).Length != 2)
+                throw new InvalidOperationException("Caminho de rede inválido. Use \\\\computador\\impressora.");
+            return new NetworkPrinterConnection(false, profileName, text);
+        }
+
+        var parts = text.Split(':');
+        if (parts.Length > 2 || !System.Net.IPAddress.TryParse(parts[0], out var ip) || ip.AddressFamily != AddressFamily.InterNetwork)
+            throw new InvalidOperationException("Endereço inválido. Use o IP da impressora, por exemplo 192.168.0.50 ou 192.168.0.50:9100.");
+        int port = DefaultPort;
+        if (parts.Length == 2 && (!int.TryParse(parts[1], out port) || port is < 1 or > 65535))
+            throw new InvalidOperationException("Porta inválida.");
+
+        using var client = new TcpClient();
+        using var cts = new CancellationTokenSource(Timeout);
+        try { await client.ConnectAsync(ip, port, cts.Token); }
+        catch (Exception ex) when (ex is SocketException or OperationCanceledException)
+        {
+            throw new InvalidOperationException($"A impressora não respondeu em {ip}:{port}.");
+        }
+
+        // ~HI pede a identificação (modelo, firmware); sem resposta, fica o perfil escolhido.
+        var model = "";
+        try
+        {
+            var stream = client.GetStream();
+            await stream.WriteAsync(System.Text.Encoding.ASCII.GetBytes("~HI\r\n"), cts.Token);
+            var buffer = new byte[256];
+            int read = await stream.ReadAsync(buffer, cts.Token);
+            var reply = System.Text.Encoding.ASCII.GetString(buffer, 0, read).Trim('\x02', '\x03', '\r', '\n', ' ');
+            model = reply.Split(',')[0].Trim();
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or SocketException or OperationCanceledException) { }
+        return new NetworkPrinterConnection(true, string.IsNullOrWhiteSpace(model) ? profileName : model, $"tcp://{ip}:{port}");
+    }
+}
