@@ -1,0 +1,71 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Lorvimex.PrintAgent;
+
+namespace Lorvimex.Tests;
+
+public class NetworkPrinterProbeTests
+{
+    [Fact]
+    public async Task IpAddressIsAskedForItsModelOverTcp()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var printer = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var buffer = new byte[64];
+            int read = await stream.ReadAsync(buffer);
+            Assert.StartsWith("~HI", Encoding.ASCII.GetString(buffer, 0, read));
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("\x02ZD421-203dpi,V84.20.18Z,8,8192KB\x03"));
+        });
+
+        var connection = await NetworkPrinterProbe.ProbeAsync($"127.0.0.1:{port}", "Zebra ZD421 · EPL direto");
+        await printer;
+
+        Assert.True(connection.DirectTcp);
+        Assert.Equal("ZD421-203dpi", connection.Model);
+        Assert.Equal($"tcp://127.0.0.1:{port}", connection.Endpoint);
+    }
+
+    [Fact]
+    public async Task RefusedPortThrows()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => NetworkPrinterProbe.ProbeAsync($"127.0.0.1:{port}", "Elgin"));
+    }
+
+    [Theory]
+    [InlineData("")]
+    [InlineData("impressora-caixa")]
+    [InlineData("127.0.0.1:porta")]
+    public async Task MalformedAddressThrows(string address)
+    {
+        await Assert.ThrowsAsync<InvalidOperationException>(() => NetworkPrinterProbe.ProbeAsync(address, "Elgin"));
+    }
+}
+
+public class SettingsStoreTests
+{
+    [Fact]
+    public void HttpsPortalIsKeptWithoutTrailingSlash()
+    {
+        Assert.Equal("https://portal.lorvimex.test", SettingsStore.NormalizePortal(" https://portal.lorvimex.test/ "));
+    }
+
+    [Theory]
+    [InlineData("http://portal.lorvimex.test")]
+    [InlineData("https://localhost")]
+    [InlineData("https://127.0.0.1")]
+    public void InsecureOrLoopbackPortalFallsBackToDefault(string value)
+    {
+        Assert.Equal("https://label-portal.example", SettingsStore.NormalizePortal(value));
+    }
+}
