@@ -3,8 +3,6 @@ using Lorvimex.EquipmentTest.Models;
 
 namespace Lorvimex.EquipmentTest;
 
-public enum AccountAction { Cancel, Profile, Logout, Forget }
-
 public partial class PortalAccountWindow : Window
 {
     public AccountAction Action { get; private set; }

@@ -120,27 +120,27 @@ public partial class App : Application
 
             var sample = new Models.EquipmentLabelData(
 
-                Sequence: "LORVIMEX-TESTE-001",
+                EquipmentId: "LORVIMEX-TESTE-001",
 
-                ModelName: "TESTE-L42",
+                SerialNumber: "TESTE-L42",
 
-                ManufacturerName: "Dell",
+                Manufacturer: "Dell",
 
-                DescriptionName: $"Calibração {settings.LabelWidthMm:0.###}x{settings.LabelHeightMm:0.###}mm",
+                Model: $"Calibração {settings.LabelWidthMm:0.###}x{settings.LabelHeightMm:0.###}mm",
 
                 Processor: "Intel Core i5-1145G7",
 
-                Ram: "16 GB DDR4",
+                Memory: "16 GB DDR4",
 
-                Ssd: "SSD 512 GB NVMe",
+                Storage: "SSD 512 GB NVMe",
 
                 Technician: string.IsNullOrWhiteSpace(settings.TechnicianName) ? "Técnico Exemplo" : settings.TechnicianName,
 
                 Result: "TESTE",
 
-                Date: DateTime.Now,
+                CompletedAt: DateTime.Now,
 
-                PinUrl: settings.PortalBaseUrl.TrimEnd('/') + "/teste-impressora");
+                LookupUrl: settings.PortalBaseUrl.TrimEnd('/') + "/teste-impressora");
 
 
 
