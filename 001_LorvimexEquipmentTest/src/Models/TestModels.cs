@@ -2,6 +2,7 @@ namespace Lorvimex.EquipmentTest.Models;
 
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 
 public sealed class HardwareSnapshot
 {
@@ -63,7 +64,9 @@ public enum TestStatus
     Running,
     Passed,
     Failed,
-    Skipped
+    Skipped,
+    PassedWithNotes,
+    Error
 }
 
 public enum EquipmentKind
@@ -74,4 +77,75 @@ public enum EquipmentKind
     MiniPc,
     Gamer,
     Other
+}
+
+public sealed record EquipmentProfile(EquipmentKind Kind, string Name, string Icon, string Description);
+
+public sealed class TestItem : INotifyPropertyChanged
+{
+    private TestStatus _status;
+    private string _detail = "";
+    private DateTime? _startedAt;
+    private DateTime? _completedAt;
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    public string Id { get; init; } = "";
+    public string Name { get; init; } = "";
+    public string Icon { get; init; } = "";
+    public string Subtitle { get; init; } = "";
+    public string Mode { get; init; } = "";
+
+    public TestStatus Status
+    {
+        get => _status;
+        set
+        {
+            if (_status == value) return;
+            _status = value;
+            if (value == TestStatus.Pending) _startedAt = _completedAt = null;
+            else if (value == TestStatus.Running) { _startedAt ??= DateTime.Now; _completedAt = null; }
+            else { _startedAt ??= DateTime.Now; _completedAt = DateTime.Now; }
+            OnPropertyChanged(nameof(Status));
+            OnPropertyChanged(nameof(StatusLabel));
+            OnPropertyChanged(nameof(StartedAt));
+            OnPropertyChanged(nameof(CompletedAt));
+        }
+    }
+
+    public string Detail
+    {
+        get => _detail;
+        set
+        {
+            if (_detail == value) return;
+            _detail = value;
+            OnPropertyChanged(nameof(Detail));
+        }
+    }
+
+    public string StatusLabel => Status switch
+    {
+        TestStatus.Pending => "Pendente",
+        TestStatus.Running => "Em andamento",
+        TestStatus.Passed => "Aprovado",
+        TestStatus.PassedWithNotes => "Aprovado com ressalvas",
+        TestStatus.Failed => "Reprovado",
+        TestStatus.Skipped => "Ignorado",
+        TestStatus.Error => "Erro",
+        _ => Status.ToString()
+    };
+
+    public DateTime? StartedAt => _startedAt;
+    public DateTime? CompletedAt => _completedAt;
+
+    public void RestoreTiming(DateTime? startedAt, DateTime? completedAt)
+    {
+        _startedAt = startedAt;
+        _completedAt = completedAt;
+        OnPropertyChanged(nameof(StartedAt));
+        OnPropertyChanged(nameof(CompletedAt));
+    }
+
+    private void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }

@@ -44,3 +44,19 @@ public sealed record PortalUploadResult(bool Uploaded, bool Queued, string Messa
 
 /// <summary>Resultado de drenar a fila local para o portal quando a rede/portal voltar.</summary>
 public sealed record PortalFlushResult(int Sent, int Pending, bool Connected, string? Error = null);
+
+/// <summary>Usuário autenticado pelo portal (técnico, estoque ou administrador).</summary>
+public sealed record PortalUser(int Id, string Username, string FullName, string Role);
+
+/// <summary>Equipamento já cadastrado no portal com o mesmo número de série.</summary>
+public sealed record PortalEquipmentMatch(
+    string EquipmentCode,
+    string Manufacturer,
+    string Model,
+    string Status,
+    string ProductionStatus,
+    int? BatteryRuntimeMinutes,
+    string? BatteryTestProfile);
+
+/// <summary>Laudo guardado na fila local (outbox) até ser enviado ao portal.</summary>
+public sealed record DiagnosticUploadEnvelope(DiagnosticRecord Record, int? RecoveryBatchId, DateTime QueuedAt);

@@ -181,3 +181,27 @@ public sealed class StorageDiagnosticService
     }
     private static int? ToInt(long? value) => value == null ? null : (int)Math.Clamp(value.Value, int.MinValue, int.MaxValue);
 }
+
+public sealed record StorageScanResult(IReadOnlyList<SmartDriveResult> Drives, bool SmartCtlAvailable, string SmartCtlStatus)
+{
+    public bool Healthy => Drives.Count > 0 && Drives.All(x => x.Healthy);
+}
+
+public sealed record SmartDriveResult(
+    int Index,
+    string DeviceId,
+    string Model,
+    string SerialNumber,
+    string Interface,
+    long SizeBytes,
+    bool Healthy,
+    bool SmartRead,
+    int? TemperatureC,
+    long? PowerOnHours,
+    long? ReallocatedSectors,
+    long? PendingSectors,
+    long? UncorrectableErrors,
+    int? PercentageUsed,
+    string Detail);
+
+public sealed record DiskSpeedResult(string Root, long TestBytes, double WriteMbps, double ReadMbps, TimeSpan Duration, bool Healthy);
