@@ -212,31 +212,7 @@ public partial class MainWindow
             var speedProgress = new ProgressBar { Minimum = 0, Maximum = 100, Height = 8, Margin = new Thickness(0, 10, 0, 0), Visibility = Visibility.Collapsed };
             var speedResult = new TextBlock { Foreground = FindBrush("TextMuted"), Margin = new Thickness(0, 9, 0, 0), TextWrapping = TextWrapping.Wrap };
             var speedButton = ActionButton("Medir leitura e escrita");
-            speedButton.Click += async (_, _) =>
-            {
-                if (volumePicker.SelectedItem is not KeyValuePair<string, string> selected)
-                {
-                    speedResult.Text = "Selecione um volume para iniciar o teste.";
-                    speedResult.Foreground = FindBrush("Warn");
-                    return;
-                }
-                var root = selected.Key;
-                speedButton.IsEnabled = false;
-                volumePicker.IsEnabled = false;
-                speedProgress.IsIndeterminate = true;
-                speedProgress.Visibility = Visibility.Visible;
-                speedResult.Text = $"Executando benchmark em {root}. Não cancele nem desligue durante a medição.";
-                speedResult.Foreground = FindBrush("Running");
-                var result = await _storageService.RunSequentialSpeedTestAsync(root);
-                if (_current?.Id != "storage") return;
-                speedProgress.IsIndeterminate = false;
-                speedProgress.Value = 100;
-                speedResult.Text = result.Detail;
-                speedResult.Foreground = FindBrush(result.Success ? "Ok" : result.ExpectedLimitation ? "Warn" : "Fail");
-                speedButton.Content = "Repetir medição";
-                speedButton.IsEnabled = true;
-                volumePicker.IsEnabled = true;
-            };
+            HookSpeedTest(scan, volumePicker, speedButton, speedProgress, speedResult);
             speedStack.Children.Add(volumePicker);
             speedStack.Children.Add(speedButton);
             speedStack.Children.Add(speedProgress);

@@ -24,7 +24,6 @@ using System.Windows.Threading;
 using Lorvimex.EquipmentTest.Models;
 using Lorvimex.EquipmentTest.Services;
 using LibreHardwareMonitor.Hardware;
-using Lorvimex.EquipmentTest.Services.Power;
 using MediaColor = System.Windows.Media.Color;
 using MediaBrush = System.Windows.Media.Brush;
 using MediaPath = System.Windows.Shapes.Path;
@@ -222,7 +221,7 @@ public partial class MainWindow : System.Windows.Window
             case "usb": BuildUsbStage(); break;
             case "keyboard": BuildKeyboardStage(); break;
             case "webcam": BuildWebcamStage(); break;
-            case "touchpad": BuildTouchpadStage(); break;
+            case "touchpad": RenderTouchpadTest(StageHost); break;
             case "fan": BuildSensorStage(true); break;
             case "temperature": BuildSensorStage(false); break;
             case "cpu": BuildLoadStage(false); break;

@@ -17,12 +17,12 @@ using QRCoder;
 
 namespace Lorvimex.EquipmentTest
 {
-    public partial class MainWindow : Window
+    public partial class MainWindow : System.Windows.Window
     {
         private IReadOnlyList<ComponentAssessmentRecord> BuildComponentAssessments()
         {
             var result = new List<ComponentAssessmentRecord>();
-            var visual = GetTest("visual");
+            var visual = FindTest("visual");
             if (visual is not null && _profile is not null)
             {
                 foreach (var item in VisualGroupsFor(_profile.Kind).SelectMany(x => x.Items))
@@ -31,49 +31,49 @@ namespace Lorvimex.EquipmentTest
                     var status = visual.Status == TestStatus.Skipped ? visual.StatusLabel : defective ? "Reprovado" : visual.Status is TestStatus.Passed or TestStatus.PassedWithNotes ? "Aprovado" : visual.StatusLabel;
                     var key = VisualComponentKey(item); result.Add(new ComponentAssessmentRecord(VisualDefectKey(item), ComponentName(key), "Visual", status, defective ? item : "Verificado sem avaria: " + item));
                 }
-                if (visual.Status == TestStatus.Failed && _visualDefects.Count == 0) Assess("visual_general", "Visual", "Reprovado", visual.Detail, result);
+                if (visual.Status == TestStatus.Failed && _visualDefects.Count == 0) AddAssessment("visual_general", "Visual", "Reprovado", visual.Detail, result);
             }
-            var usb = GetTest("usb");
+            var usb = FindTest("usb");
             if (usb is not null)
             {
-                if (_usbPorts.Count == 0) Assess("usb", "Funcional", usb.StatusLabel, usb.Detail, result);
-                foreach (var port in _usbPorts) { var status = port.Passed ? "Aprovado" : port.Failed ? "Reprovado" : usb.StatusLabel; Assess("usb", "Funcional", status, $"Porta física {port.Number}: {(string.IsNullOrWhiteSpace(port.Device) ? "sem dispositivo de referência registrado" : port.Device)}", result); }
+                if (_usbPorts.Count == 0) AddAssessment("usb", "Funcional", usb.StatusLabel, usb.Detail, result);
+                foreach (var port in _usbPorts) { var status = port.Passed ? "Aprovado" : port.Failed ? "Reprovado" : usb.StatusLabel; AddAssessment("usb", "Funcional", status, $"Porta física {port.Number}: {(string.IsNullOrWhiteSpace(port.Device) ? "sem dispositivo de referência registrado" : port.Device)}", result); }
             }
-            var keyboard = GetTest("keyboard");
-            if (keyboard is not null) { var missing = _keyboardExpected.Except(_pressedKeys, StringComparer.OrdinalIgnoreCase).Take(24).ToArray(); var detail = missing.Length == 0 ? keyboard.Detail : keyboard.Detail + " · Sem resposta: " + string.Join(", ", missing); Assess("keyboard", "Funcional", keyboard.StatusLabel, detail, result); }
-            var webcam = GetTest("webcam");
+            var keyboard = FindTest("keyboard");
+            if (keyboard is not null) { var missing = _keyboardExpected.Except(_pressedKeys, StringComparer.OrdinalIgnoreCase).Take(24).ToArray(); var detail = missing.Length == 0 ? keyboard.Detail : keyboard.Detail + " · Sem resposta: " + string.Join(", ", missing); AddAssessment("keyboard", "Funcional", keyboard.StatusLabel, detail, result); }
+            var webcam = FindTest("webcam");
             if (webcam is not null)
             {
                 var camera = _cameraSignal || webcam.Detail.Contains("Webcam: OK", StringComparison.OrdinalIgnoreCase); var microphone = _microphoneSignal || webcam.Detail.Contains("Microfone: OK", StringComparison.OrdinalIgnoreCase);
-                Assess("webcam", "Funcional", AssessmentStatus(camera, webcam), camera ? "Sequência real de quadros recebida" : webcam.Detail, result);
-                if (_profile?.Kind == EquipmentKind.Notebook) Assess("microphone", "Funcional", AssessmentStatus(microphone, webcam), microphone ? "Nível real de voz capturado" : webcam.Detail, result);
+                AddAssessment("webcam", "Funcional", WebcamOutcome(camera, webcam), camera ? "Sequência real de quadros recebida" : webcam.Detail, result);
+                if (_profile?.Kind == EquipmentKind.Notebook) AddAssessment("microphone", "Funcional", WebcamOutcome(microphone, webcam), microphone ? "Nível real de voz capturado" : webcam.Detail, result);
             }
-            var touchpad = GetTest("touchpad");
+            var touchpad = FindTest("touchpad");
             if (touchpad is not null)
             {
-                Assess("touchpad", "Funcional", touchpad.StatusLabel, $"Cobertura registrada: {_touchpadCoverage}% · {touchpad.Detail}", result);
+                AddAssessment("touchpad", "Funcional", touchpad.StatusLabel, $"Cobertura registrada: {_touchpadCoverage}% · {touchpad.Detail}", result);
                 var fiftyPercentBothButtons = touchpad.Status == TestStatus.Passed || (_touchpadLeft && _touchpadRight); var buttonStatus = touchpad.Status == TestStatus.Skipped ? touchpad.StatusLabel : fiftyPercentBothButtons ? "Aprovado" : touchpad.Status is TestStatus.Passed or TestStatus.PassedWithNotes ? "Reprovado" : touchpad.StatusLabel;
-                Assess("touchpad_buttons", "Funcional", buttonStatus, "Botão esquerdo: " + (_touchpadLeft ? "OK" : "sem confirmação") + " · direito: " + (_touchpadRight ? "OK" : "sem confirmação"), result);
+                AddAssessment("touchpad_buttons", "Funcional", buttonStatus, "Botão esquerdo: " + (_touchpadLeft ? "OK" : "sem confirmação") + " · direito: " + (_touchpadRight ? "OK" : "sem confirmação"), result);
             }
-            AddSensorAssessments(result, GetTest("fan"), _lastFanReadings, true);
-            AddSensorAssessments(result, GetTest("temperature"), _lastTemperatureReadings, false);
-            Physical("cpu", "cpu", "Funcional", result);
-            Physical("memory", "memory", "Funcional", result);
-            Physical("storage", "storage", "Funcional", result);
-            Physical("battery", "battery", "Funcional", result);
-            Physical("audio", "speakers", "Funcional", result);
-            Physical("power", "power_button", "Funcional", result);
-            Physical("pixels", "screen", "Funcional", result);
-            var video = GetTest("video");
-            if (video is not null) { var complete = video.Status is TestStatus.Passed or TestStatus.PassedWithNotes; Assess("gpu", "Funcional", video.Status == TestStatus.Skipped ? video.StatusLabel : complete ? _hardware.VideoHealthy ? "Aprovado" : "Reprovado" : video.StatusLabel, video.Detail, result); Assess("monitor", "Funcional", video.Status == TestStatus.Skipped ? video.StatusLabel : complete ? _hardware.Monitors.Count > 0 ? "Aprovado" : "Reprovado" : video.StatusLabel, video.Detail, result); Assess("video_ports", "Funcional", video.StatusLabel, "Portas físicas de vídeo · " + video.Detail, result); }
-            var network = GetTest("network");
-            if (network is not null) { foreach (var group in _networkStates.GroupBy(x => x.IsWifi)) { var healthy = group.Any(x => x.Connected); var status = network.Status == TestStatus.Skipped ? network.StatusLabel : healthy ? "Aprovado" : network.Status is TestStatus.Passed or TestStatus.PassedWithNotes ? "Reprovado" : network.StatusLabel; Assess(group.Key ? "wireless" : "ethernet", "Funcional", status, string.Join(" | ", group.Select(x => $"{x.Name}: {x.Status}, {x.IpAddress}")), result); } if (_networkStates.Count == 0) Assess("network", "Funcional", network.StatusLabel, network.Detail, result); }
-            Physical("gpu", "gpu", "Carga", result);
-            Physical("psu", "power_supply", "Carga", result);
+            AddSensorAssessments(result, FindTest("fan"), _lastFanReadings, true);
+            AddSensorAssessments(result, FindTest("temperature"), _lastTemperatureReadings, false);
+            AddTestAssessment("cpu", "cpu", result, "Funcional");
+            AddTestAssessment("memory", "memory", result, "Funcional");
+            AddTestAssessment("storage", "storage", result, "Funcional");
+            AddTestAssessment("battery", "battery", result, "Funcional");
+            AddTestAssessment("audio", "speakers", result, "Funcional");
+            AddTestAssessment("power", "power_button", result, "Funcional");
+            AddTestAssessment("pixels", "screen", result, "Funcional");
+            var video = FindTest("video");
+            if (video is not null) { var complete = video.Status is TestStatus.Passed or TestStatus.PassedWithNotes; AddAssessment("gpu", "Funcional", video.Status == TestStatus.Skipped ? video.StatusLabel : complete ? _hardware.VideoHealthy ? "Aprovado" : "Reprovado" : video.StatusLabel, video.Detail, result); AddAssessment("monitor", "Funcional", video.Status == TestStatus.Skipped ? video.StatusLabel : complete ? _hardware.Monitors.Count > 0 ? "Aprovado" : "Reprovado" : video.StatusLabel, video.Detail, result); AddAssessment("video_ports", "Funcional", video.StatusLabel, "Portas físicas de vídeo · " + video.Detail, result); }
+            var network = FindTest("network");
+            if (network is not null) { foreach (var group in _networkStates.GroupBy(x => x.IsWifi)) { var healthy = group.Any(x => x.Connected); var status = network.Status == TestStatus.Skipped ? network.StatusLabel : healthy ? "Aprovado" : network.Status is TestStatus.Passed or TestStatus.PassedWithNotes ? "Reprovado" : network.StatusLabel; AddAssessment(group.Key ? "wireless" : "ethernet", "Funcional", status, string.Join(" | ", group.Select(x => $"{x.Name}: {x.Status}, {x.IpAddress}")), result); } if (_networkStates.Count == 0) AddAssessment("network", "Funcional", network.StatusLabel, network.Detail, result); }
+            AddTestAssessment("gpu", "gpu", result, "Carga");
+            AddTestAssessment("psu", "power_supply", result, "Carga");
             return result;
         }
 
-        private static void AddSensorAssessments(List<ComponentAssessmentRecord> result,TestItem test,IReadOnlyList<SensorReading> readings,bool fan)
+        private static void AddSensorAssessments(List<ComponentAssessmentRecord> result,TestItem? test,IReadOnlyList<SensorReading> readings,bool fan)
         {
             if(test is null) return;
             if(readings.Count==0){var key=fan?"fan_sensor":"thermal_sensors";result.Add(new ComponentAssessmentRecord(key,ComponentName(key),fan?"Rotação":"Temperatura",test.StatusLabel,test.Detail));return;}

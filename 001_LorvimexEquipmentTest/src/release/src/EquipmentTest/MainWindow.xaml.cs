@@ -92,16 +92,4 @@ public partial class MainWindow : Window
         string? BatteryTestProfile = null,
         bool BatteryRuntimeEstimated = false,
         DateTime? BatteryTestedAt = null);
-
-    private sealed partial record SessionTest
-    {
-        public SessionTest(string Id, TestStatus Status, string? Detail, DateTime? StartedAt = null, DateTime? CompletedAt = null)
-        {
-            this.Id = Id;
-            this.Status = Status;
-            this.Detail = Detail;
-            this.StartedAt = StartedAt;
-            this.CompletedAt = CompletedAt;
-        }
-    }
 }
