@@ -360,8 +360,8 @@ public partial class MainWindow : Window
         var lots = new List<PortalLot> { new(0, "Sem lote / equipamento avulso", "", "", "", "", "", "", "", 0, 0) };
         lots.AddRange(received);
         _portalLots = lots;
-        LotSelector.ItemsSource = lots;
         var preferred = _settings.SelectedRecoveryBatchId;
+        LotSelector.ItemsSource = lots;
         if (preferred is { } preferredId && lots.Any(x => x.Id == preferredId))
         {
             LotSelector.SelectedValue = preferredId;
