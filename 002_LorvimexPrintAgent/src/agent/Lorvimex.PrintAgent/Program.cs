@@ -24,7 +24,7 @@ public sealed class AgentSettings
     public string NetworkPrinterIp { get; set; } = "";
     public string AssetPrinterProfileKey { get; set; } = "elgin_l42";
     public string PrinterProfileKey { get; set; } = "elgin_l42";
-    public string AssetFormat { get; set; } = "compact";
+    public string AssetFormat { get; set; } = "34x21.5x3";
     public double AssetLabelWidthMm { get; set; } = 34;
     public double AssetLabelHeightMm { get; set; } = 21.5;
     public double AssetPageWidthMm { get; set; } = 105;
