@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Windows;
 using Microsoft.Win32;
 using QRCoder;
@@ -16,7 +17,7 @@ public sealed class AgentSettings
     public string PortalUrl { get; set; } = "https://test-equipment.portal.example";
     public string StationName { get; set; } = Environment.MachineName;
     public string ProtectedToken { get; set; } = "";
-    public string Token { get; set; } = "";
+    [JsonIgnore] public string Token { get; set; } = "";
     public string AssetPrinterName { get; set; } = "";
     public string PrinterName { get; set; } = "";
     public bool PrinterSelectionConfigured { get; set; }
