@@ -45,6 +45,7 @@ public partial class BatteryAutonomyWindow : Window
 
     private string SelectedProfile() => (ProfileBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? "Planilhas";
     private TimeSpan TotalElapsed() => _elapsedBefore + (_segment?.Elapsed ?? TimeSpan.Zero);
+    private bool CanResume() => _checkpoint is not null && _currentPercent <= _checkpoint.LastPercent + 2;
 
     private async void Timer_Tick(object? sender, EventArgs e)
     {
@@ -76,9 +77,9 @@ public partial class BatteryAutonomyWindow : Window
             if (telemetry.Percent <= 10) Finish(estimate: false);
             return;
         }
-        var ready = telemetry.Percent >= 95 && telemetry.Discharging;
+        var ready = (telemetry.Percent >= 95 || CanResume()) && telemetry.Discharging;
         StartButton.IsEnabled = ready;
-        TestStatusText.Text = telemetry.Percent < 95
+        TestStatusText.Text = telemetry.Percent < 95 && !CanResume()
             ? $"Carregue totalmente antes de iniciar. Carga atual: {telemetry.Percent}%."
             : telemetry.Discharging ? "Pronto para iniciar." : "Carga suficiente. Desconecte o carregador para liberar o teste.";
         TestStatusText.Foreground = (System.Windows.Media.Brush)FindResource(ready ? "Ok" : "Running");
@@ -86,7 +87,7 @@ public partial class BatteryAutonomyWindow : Window
 
     private void Start_Click(object sender, RoutedEventArgs e)
     {
-        if (_currentPercent is null or < 95) return;
+        if (_currentPercent is null or < 95 && !CanResume()) return;
         _running = true;
         StartButton.IsEnabled = false;
         StopButton.IsEnabled = true;
