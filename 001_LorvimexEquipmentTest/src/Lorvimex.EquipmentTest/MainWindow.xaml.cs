@@ -251,6 +251,7 @@ public partial class MainWindow
     private async Task RunControlledLoadAsync(bool graphics)
     {
         if (_current is null) return;
+        var test = _current;
         StageHost.Children.Clear();
         StageHost.Children.Add(Label("DIAGNÓSTICO EM ANDAMENTO"));
         var progress = new ProgressBar { Minimum = 0, Maximum = _settings.StressTestSeconds, Height = 9, Width = 520, Foreground = FindBrush("Purple"), Background = FindBrush("BgCard"), Margin = new Thickness(0, 30, 0, 16) };
@@ -260,6 +261,7 @@ public partial class MainWindow
         var started = DateTime.UtcNow;
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(_settings.StressTestSeconds));
         var workers = new List<Task>();
+        Canvas? scene = null;
         if (!graphics)
         {
             int workerCount = Math.Max(1, Environment.ProcessorCount / 2);
@@ -271,7 +273,7 @@ public partial class MainWindow
         else
         {
             // Carga gráfica real: composição contínua do WPF/GPU dentro da própria UI.
-            var scene = new Canvas { Width = 520, Height = 180, Background = System.Windows.Media.Brushes.Black, ClipToBounds = true };
+            scene = new Canvas { Width = 520, Height = 180, Background = System.Windows.Media.Brushes.Black, ClipToBounds = true };
             StageHost.Children.Insert(1, scene);
             for (int i = 0; i < 180; i++)
             {
@@ -283,12 +285,12 @@ public partial class MainWindow
         {
             int elapsed = (int)(DateTime.UtcNow - started).TotalSeconds;
             progress.Value = elapsed; ((TextBlock)((StackPanel)reading).Children[0]).Text = $"{elapsed}s";
-            if (graphics) foreach (UIElement shape in ((Canvas)StageHost.Children[1]).Children) Canvas.SetLeft(shape, (Canvas.GetLeft(shape) + 3) % 520);
+            if (scene is not null) foreach (UIElement shape in scene.Children) Canvas.SetLeft(shape, (Canvas.GetLeft(shape) + 3) % 520);
             await Task.Delay(100);
         }
         cts.Cancel(); try { await Task.WhenAll(workers); } catch (OperationCanceledException) { }
-        _current!.Detail = $"{_settings.StressTestSeconds}s concluídos sem travamento observado; carga {(graphics ? "gráfica WPF" : "CPU limitada")}";
-        _current.Status = TestStatus.Passed; RenderCurrent(); UpdateProgress(); SaveSession();
-        AutoAdvanceCurrentIfPassed(_current.Id);
+        test.Detail = $"{_settings.StressTestSeconds}s concluídos sem travamento observado; carga {(graphics ? "gráfica WPF" : "CPU limitada")}";
+        test.Status = TestStatus.Passed; if (_current == test) RenderCurrent(); UpdateProgress(); SaveSession();
+        AutoAdvanceCurrentIfPassed(test.Id);
     }
 }
