@@ -130,3 +130,41 @@ public class DeviceMonitoringServiceTests
         Assert.All(adapters.Where(a => a.Connected), a => Assert.NotEqual("", a.IpAddress));
     }
 }
+
+public class PowerButtonGuardTests
+{
+    [Fact]
+    public void OriginalActionIsRestoredFromLocalizedPowercfg()
+    {
+        // powercfg.exe found on PATH: a script that prints the Portuguese query and records every call.
+        using var folder = new TempFolder();
+        var log = Path.Combine(folder.Path, "calls.log");
+        File.WriteAllText(Path.Combine(folder.Path, "query.txt"), """
+            GUID do Esquema de Energia: 381b4222-f694-41f0-9685-ff5bb260df2e  (Equilibrado)
+              GUID do Subgrupo: 4f971e89-eebd-4455-a8de-9e59040e7347  (Botões de energia e tampa)
+                GUID da Configuração de Energia: 7648efa3-dd9c-4e3e-b566-50f929386280  (Ação do botão de energia)
+                  Índice de Configuração Possível: 000
+                  Nome Amigável de Configuração Possível: Nada a fazer
+                  Índice de Configuração Possível: 003
+                  Nome Amigável de Configuração Possível: Desligar
+                Índice de Configuração de Energia CA Atual: 0x00000003
+                Índice de Configuração de Energia CC Atual: 0x00000001
+            """);
+        var script = Path.Combine(folder.Path, "powercfg.exe");
+        File.WriteAllText(script, $"#!/bin/sh\necho \"$*\" >> '{log}'\n[ \"$1\" = /QUERY ] && cat '{folder.Path}/query.txt'\nexit 0\n");
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", folder.Path + Path.PathSeparator + path);
+        try
+        {
+            using (var guard = PowerButtonGuard.TryActivate()) Assert.True(guard.Active);
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+
+        var calls = File.ReadAllLines(log);
+        Assert.Contains(calls, c => c.StartsWith("/SETACVALUEINDEX") && c.EndsWith(" 0"));
+        Assert.Equal("/SETACVALUEINDEX SCHEME_CURRENT 4f971e89-eebd-4455-a8de-9e59040e7347 7648efa3-dd9c-4e3e-b566-50f929386280 3", calls[^3]);
+        Assert.Equal("/SETDCVALUEINDEX SCHEME_CURRENT 4f971e89-eebd-4455-a8de-9e59040e7347 7648efa3-dd9c-4e3e-b566-50f929386280 1", calls[^2]);
+        Assert.Equal("/SETACTIVE SCHEME_CURRENT", calls[^1]);
+    }
+}
