@@ -41,7 +41,7 @@ public static class RawEplPrinterService
         var payload = BuildDefectTestPayload(settings, portalUrl, technician);
         if (settings.DefectCalibrateBeforePrint)
         {
-            Send(printerName, Encoding.ASCII.GetBytes("XA\r\n"), "LORVIMEX · Calibração automática da Impressora 2");
+            Send(printerName, Encoding.ASCII.GetBytes("xa\r\n"), "LORVIMEX · Calibração automática da Impressora 2");
             await Task.Delay(CalibrationWaitMilliseconds);
         }
         Send(printerName, payload, "LORVIMEX · Teste Impressora 2 · EPL 100x150");

@@ -300,7 +300,7 @@ public static class PrinterEngine
         lock (CalibrationSync) first = CalibratedPrinters.Add(printer);
         if (!force && !first) return;
         AgentLog.Write("Calibrando o sensor da impressora " + purpose + ": " + printer, null);
-        SendRaw(printer, Encoding.ASCII.GetBytes("XA\r\n"), "LORVIMEX · Calibração automática · " + purpose);
+        SendRaw(printer, Encoding.ASCII.GetBytes("xa\r\n"), "LORVIMEX · Calibração automática · " + purpose);
         Thread.Sleep(6000);
     }
 
