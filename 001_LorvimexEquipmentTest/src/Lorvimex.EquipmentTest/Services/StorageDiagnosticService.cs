@@ -6,6 +6,9 @@ namespace Lorvimex.EquipmentTest.Services;
 
 public sealed class StorageDiagnosticService
 {
+    // FILE_FLAG_NO_BUFFERING: a leitura vem do disco, e não do cache que a gravação acabou de encher.
+    private const FileOptions NoBuffering = (FileOptions)0x20000000;
+
     public Task<StorageScanResult> ScanAsync() => Task.Run(Scan);
 
     public async Task<DiskSpeedResult> BenchmarkAsync(string volumeRoot, IProgress<int>? progress = null, CancellationToken cancellationToken = default)
@@ -41,7 +44,7 @@ public sealed class StorageDiagnosticService
             var readWatch = Stopwatch.StartNew();
             await using (var inputStream = new FileStream(
                              testPath, FileMode.Open, FileAccess.Read, FileShare.Read,
-                             buffer.Length, FileOptions.SequentialScan | FileOptions.Asynchronous))
+                             buffer.Length, FileOptions.SequentialScan | FileOptions.Asynchronous | NoBuffering))
             {
                 long read = 0;
                 while (read < totalBytes)
@@ -105,10 +108,10 @@ public sealed class StorageDiagnosticService
             };
             using var process = Process.Start(startInfo);
             if (process == null) return null;
-            var output = process.StandardOutput.ReadToEnd();
+            var output = process.StandardOutput.ReadToEndAsync();
             process.WaitForExit(15000);
             if (!process.HasExited) { process.Kill(entireProcessTree: true); return null; }
-            using var doc = JsonDocument.Parse(output);
+            using var doc = JsonDocument.Parse(output.Result);
             var root = doc.RootElement;
             model = Text(root, "model_name") ?? Text(root, "model_family") ?? model;
             serial = Text(root, "serial_number") ?? serial;
