@@ -97,7 +97,8 @@ public sealed class CameraCaptureService : IDisposable
         _cts = null;
         if (cts is null) return;
         cts.Cancel();
-        try { _capture?.Release(); } catch { }
+        // O worker libera a própria câmera; esperar por ele evita usá-la de outra thread e que um novo Start a encontre aberta.
+        try { _worker?.Wait(); } catch { }
         cts.Dispose();
     }
 
