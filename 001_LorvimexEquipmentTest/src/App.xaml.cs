@@ -49,7 +49,7 @@ public partial class App : Application
 
     private static bool RunPrintCalibration(string argument)
     {
-        if (!int.TryParse(argument[(argument.IndexOf('=') + 1)..], out var scale) || scale is < 1 or > 100)
+        if (!int.TryParse(argument[(argument.IndexOf('=') + 1)..], out var copies) || copies is < 1 or > 100)
         {
             return false;
         }
@@ -71,7 +71,7 @@ public partial class App : Application
                 CompletedAt: DateTime.Now,
                 LookupUrl: settings.PortalBaseUrl.TrimEnd('/') + "/teste-impressora");
 
-            Services.PrinterService.PrintLabels(printerName, settings, sample, scale);
+            Services.PrinterService.PrintLabels(printerName, settings, sample, copies);
             return true;
         }
         catch (Exception ex)
