@@ -18,19 +18,11 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using Media = System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Lorvimex.EquipmentTest.Models;
 using Lorvimex.EquipmentTest.Services;
 using LibreHardwareMonitor.Hardware;
-using MediaColor = System.Windows.Media.Color;
-using MediaBrush = System.Windows.Media.Brush;
-using MediaPath = System.Windows.Shapes.Path;
-using MediaBrushConverter = System.Windows.Media.BrushConverter;
-using MediaPen = System.Windows.Media.Pen;
-using MediaPoint = System.Windows.Point;
-using MediaBitmapSource = System.Windows.Media.Imaging.BitmapSource;
 
 
 
