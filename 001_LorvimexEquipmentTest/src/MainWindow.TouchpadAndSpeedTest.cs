@@ -143,7 +143,7 @@ public partial class MainWindow : Window
         };
     }
 
-    private void MarkCameraUnavailable(string error)
+    private void MarkMicrophoneUnavailable(string error)
     {
         Dispatcher.Invoke(() =>
         {
