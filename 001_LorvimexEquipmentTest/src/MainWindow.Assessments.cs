@@ -52,7 +52,7 @@ namespace Lorvimex.EquipmentTest
             if (touchpad is not null)
             {
                 AddAssessment("touchpad", "Funcional", touchpad.StatusLabel, $"Cobertura registrada: {_touchpadCoverage}% · {touchpad.Detail}", result);
-                var fiftyPercentBothButtons = touchpad.Status == TestStatus.Passed || (_touchpadLeft && _touchpadRight); var buttonStatus = touchpad.Status == TestStatus.Skipped ? touchpad.StatusLabel : fiftyPercentBothButtons ? "Aprovado" : touchpad.Status is TestStatus.Passed or TestStatus.PassedWithNotes ? "Reprovado" : touchpad.StatusLabel;
+                var buttonsConfirmed = touchpad.Status == TestStatus.Passed || (_touchpadLeft && _touchpadRight); var buttonStatus = touchpad.Status == TestStatus.Skipped ? touchpad.StatusLabel : buttonsConfirmed ? "Aprovado" : touchpad.Status is TestStatus.Passed or TestStatus.PassedWithNotes ? "Reprovado" : touchpad.StatusLabel;
                 AddAssessment("touchpad_buttons", "Funcional", buttonStatus, "Botão esquerdo: " + (_touchpadLeft ? "OK" : "sem confirmação") + " · direito: " + (_touchpadRight ? "OK" : "sem confirmação"), result);
             }
             AddSensorAssessments(result, FindTest("fan"), _lastFanReadings, true);
