@@ -297,7 +297,7 @@ public partial class MainWindow : System.Windows.Window
     private void VisualDefect_Changed(object sender, RoutedEventArgs e)
     {
         if (_current?.Id != "visual" || sender is not CheckBox { Tag: string item }) return;
-        if (checkBox_IsChecked(sender)) _visualDefects.Add(item);
+        if (IsChecked(sender)) _visualDefects.Add(item);
         else _visualDefects.Remove(item);
         var summary = StageHost.Children.OfType<TextBlock>().FirstOrDefault(x => x.FontSize == 20);
         _current.Status = _visualDefects.Count > 0 ? TestStatus.Failed : TestStatus.Running;
@@ -307,7 +307,7 @@ public partial class MainWindow : System.Windows.Window
         UpdateProgress();
         SaveSession();
 
-        static bool checkBox_IsChecked(object sender) => (sender as CheckBox)?.IsChecked == true;
+        static bool IsChecked(object sender) => (sender as CheckBox)?.IsChecked == true;
     }
 
     private void UpdateVisualInspectionResult(TextBlock summary, bool confirmedClean)
