@@ -133,9 +133,9 @@ public sealed class StorageDiagnosticService
             if ((uncorrectable ?? 0) > 0) alerts.Add($"{uncorrectable} não corrigíveis/media errors");
             if (temperature >= 80) alerts.Add($"temperatura {temperature} °C");
             var ok = passed != false && critical == 0 && (pending ?? 0) == 0 && (uncorrectable ?? 0) == 0;
-            var systemWarning = alerts.Count == 0 ? "SMART sem alertas críticos" : string.Join(" · ", alerts);
+            var detail = alerts.Count == 0 ? "SMART sem alertas críticos" : string.Join(" · ", alerts);
             return new SmartDriveResult(index, device, model, serial, iface, size, ok, true, temperature,
-                hours, reallocated, pending, uncorrectable, percentageUsed, systemWarning);
+                hours, reallocated, pending, uncorrectable, percentageUsed, detail);
         }
         catch { return null; }
     }
