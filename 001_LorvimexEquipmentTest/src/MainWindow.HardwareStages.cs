@@ -37,12 +37,12 @@ public partial class MainWindow
             StageHost.Children.Add(StatusCard("Autonomia de produção", FormatBatteryRuntime(_batteryRuntimeMinutes.Value) + " · " + _batteryTestProfile + (_batteryRuntimeEstimated ? " · estimativa" : ""), true));
         StageHost.Children.Add(ActionButton("▶  Testar autonomia ou informar manualmente", (_, _) =>
         {
-            var w = new BatteryAutonomyWindow(_hardware.SerialNumber, _batteryRuntimeMinutes, _batteryTestProfile) { Owner = this };
-            w.ShowDialog();
-            if (w.Result is null) return;
-            _batteryRuntimeMinutes = w.Result.Minutes; _batteryTestProfile = w.Result.Profile; _batteryRuntimeEstimated = w.Result.Estimated;
-            _batteryTestedAt = w.Result.TestedAt;
-            _current.Detail = $"Carga {_hardware.BatteryPercent?.ToString() ?? "—"}% · saúde {_hardware.BatteryHealthPercent?.ToString() ?? "não exposta"}% · autonomia {FormatBatteryRuntime(w.Result.Minutes)} · {w.Result.Profile}{(w.Result.Estimated ? " (estimada)" : "")}";
+            var window = new BatteryAutonomyWindow(_hardware.SerialNumber, _batteryRuntimeMinutes, _batteryTestProfile) { Owner = this };
+            window.ShowDialog();
+            if (window.Result is null) return;
+            _batteryRuntimeMinutes = window.Result.Minutes; _batteryTestProfile = window.Result.Profile; _batteryRuntimeEstimated = window.Result.Estimated;
+            _batteryTestedAt = window.Result.TestedAt;
+            _current.Detail = $"Carga {_hardware.BatteryPercent?.ToString() ?? "—"}% · saúde {_hardware.BatteryHealthPercent?.ToString() ?? "não exposta"}% · autonomia {FormatBatteryRuntime(window.Result.Minutes)} · {window.Result.Profile}{(window.Result.Estimated ? " (estimada)" : "")}";
             _current.Status = TestStatus.Passed;
             UpdateStatusBadge(); UpdateProgress(); SaveSession(); RenderCurrent();
         }, true));
@@ -92,8 +92,8 @@ public partial class MainWindow
         StageHost.Children.Add(Note("A tela ficará branca e depois preta em modo completo. Observe pontos coloridos, halos, manchas e pixels presos. Pressione Esc para cancelar."));
         StageHost.Children.Add(ActionButton("▶  Iniciar teste em tela cheia", (_, _) =>
         {
-            var w = new PixelTestWindow(_settings.PixelPhaseSeconds) { Owner = this }; w.ShowDialog();
-            _current!.Detail = w.Completed ? "Fases branca e preta concluídas; aguardando avaliação visual" : "Teste visual cancelado antes do fim";
+            var window = new PixelTestWindow(_settings.PixelPhaseSeconds) { Owner = this }; window.ShowDialog();
+            _current!.Detail = window.Completed ? "Fases branca e preta concluídas; aguardando avaliação visual" : "Teste visual cancelado antes do fim";
         }, true));
     }
 
@@ -115,8 +115,8 @@ public partial class MainWindow
     {
         _networkStates = DeviceMonitoringService.GetNetworkAdapters();
         StageHost.Children.Add(Label("ETHERNET, WI-FI E ACESSO REAL AO PORTAL"));
-        foreach (var n in _networkStates)
-            StageHost.Children.Add(StatusCard(n.IsWifi ? "Wi‑Fi · " + n.Name : "Ethernet · " + n.Name, n.Connected ? $"CONECTADO · {n.IpAddress} · {n.SpeedMbps} Mbps" : "DESCONECTADO · " + n.Status, n.Connected));
+        foreach (var adapter in _networkStates)
+            StageHost.Children.Add(StatusCard(adapter.IsWifi ? "Wi‑Fi · " + adapter.Name : "Ethernet · " + adapter.Name, adapter.Connected ? $"CONECTADO · {adapter.IpAddress} · {adapter.SpeedMbps} Mbps" : "DESCONECTADO · " + adapter.Status, adapter.Connected));
         if (_networkStates.Count == 0) StageHost.Children.Add(StatusCard("Adaptadores físicos", "Nenhum Ethernet ou Wi‑Fi detectado", false));
         var connected = _networkStates.Count(x => x.Connected);
         _current!.Status = connected > 0 ? TestStatus.Running : TestStatus.Failed;
