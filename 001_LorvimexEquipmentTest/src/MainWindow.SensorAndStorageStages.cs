@@ -64,7 +64,7 @@ public partial class MainWindow
         if (fan && visual.RenderTransform is RotateTransform rotate)
         {
             var maxRpm = Math.Max(300f, readings.Max(x => x.Value));
-            rotate.BeginAnimation(RotateTransform.AngleProperty, new DoubleAnimation(0, 360, TimeSpan.FromSeconds(Math.Clamp((double)(4200f / maxRpm), 0.35, 2.5)))
+            rotate.BeginAnimation(RotateTransform.AngleProperty, new DoubleAnimation(0, 360, TimeSpan.FromSeconds(Math.Clamp(4200f / maxRpm, 0.35, 2.5)))
             {
                 RepeatBehavior = RepeatBehavior.Forever
             });
