@@ -194,7 +194,7 @@ public static class PrinterEngine
         int labelW = Dots(settings.DefectLabelWidthMm), labelH = Dots(settings.DefectLabelHeightMm);
         int w = ByteAligned(labelW), pageW = Math.Max(w, Dots(settings.DefectPageWidthMm));
         int left = Dots(settings.DefectMarginLeftMm), top = Dots(settings.DefectMarginTopMm);
-        var visual = settings.DefectFormat == "100x75" ? CreateDefectLabel75(job.Label) as FrameworkElement : CreateLabel(job.Label);
+        var visual = settings.DefectFormat == "100x75" ? CreateDefectLabel75(job.Label) : CreateLabel(job.Label);
         visual.Width = settings.DefectLabelWidthMm * DipPerMm; visual.Height = settings.DefectLabelHeightMm * DipPerMm;
         byte[] bitmap = RenderMonochrome(visual, w, labelH, settings.Rotate180);
         int bytesPerRow = w / 8;
