@@ -228,9 +228,9 @@ public static class PrinterEngine
         using var queue = FindQueue(settings.AssetPrinterName);
         double pageWdip = settings.AssetPageWidthMm * DipPerMm, pageHdip = settings.AssetPageHeightMm * DipPerMm;
         var document = new FixedDocument { DocumentPaginator = { PageSize = new Size(pageWdip, pageHdip) } };
-        bool two = settings.AssetFormat != "100x75";
+        bool compact = settings.AssetFormat != "100x75";
         var labels = AssetLabels(job);
-        int perPage = two ? Math.Max(1, settings.AssetColumns) : 1;
+        int perPage = compact ? Math.Max(1, settings.AssetColumns) : 1;
         foreach (var chunk in labels.Chunk(perPage))
             document.Pages.Add(new PageContent { Child = CreateAssetPage(settings, chunk) });
         PrintDocument(queue, document, pageWdip, pageHdip, "LORVIMEX · " + job.Label.EquipmentId + " · Patrimonial", 1);
@@ -239,10 +239,10 @@ public static class PrinterEngine
     private static void PrintAssetRaw(AgentSettings settings, AgentPrintJob job)
     {
         EnsureCalibrated(settings.AssetPrinterName, job.Id == 0, "patrimonial");
-        bool two = settings.AssetFormat != "100x75";
+        bool compact = settings.AssetFormat != "100x75";
         int pageW = ByteAligned(Dots(settings.AssetPageWidthMm)), pageH = Dots(settings.AssetPageHeightMm);
         var labels = AssetLabels(job);
-        int perPage = two ? Math.Max(1, settings.AssetColumns) : 1;
+        int perPage = compact ? Math.Max(1, settings.AssetColumns) : 1;
         int pageNo = 0;
         foreach (var chunk in labels.Chunk(perPage))
         {
@@ -254,7 +254,7 @@ public static class PrinterEngine
             Write(ms, LengthCommand(settings.AssetSensorMode, settings.AssetGapOrMarkMm, settings.AssetSensorOffsetMm, pageH));
             Write(ms, $"GW0,0,{pageW / 8},{pageH},"); ms.Write(bitmap);
             Write(ms, "\r\nP1,1\r\n");
-            string type = two ? "34x21,5" : "100x75";
+            string type = compact ? "34x21,5" : "100x75";
             SendRaw(settings.AssetPrinterName, ms.ToArray(), $"LORVIMEX · {job.Label.EquipmentId} · Patrimonial {type} · página {pageNo}");
         }
     }
