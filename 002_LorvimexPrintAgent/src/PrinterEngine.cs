@@ -194,7 +194,7 @@ public static class PrinterEngine
         int labelW = Dots(settings.DefectLabelWidthMm), labelH = Dots(settings.DefectLabelHeightMm);
         int w = ByteAligned(labelW), pageW = Math.Max(w, Dots(settings.DefectPageWidthMm));
         int left = Dots(settings.DefectMarginLeftMm), top = Dots(settings.DefectMarginTopMm);
-        var visual = settings.DefectFormat == "100x75" ? CreateDefectLabel75(job.Label) : CreateLabel(job.Label);
+        var visual = settings.DefectFormat == "100x75" ? CreateDefectLabel75(job.Label) : CreateDefectLabel(job.Label);
         visual.Width = settings.DefectLabelWidthMm * DipPerMm; visual.Height = settings.DefectLabelHeightMm * DipPerMm;
         byte[] bitmap = RenderMonochrome(visual, w, labelH, settings.Rotate180);
         int bytesPerRow = w / 8;
@@ -213,7 +213,7 @@ public static class PrinterEngine
         double pageWdip = settings.DefectPageWidthMm * DipPerMm, pageHdip = settings.DefectPageHeightMm * DipPerMm;
         var document = new FixedDocument { DocumentPaginator = { PageSize = new Size(pageWdip, pageHdip) } };
         var page = new FixedPage { Width = pageWdip, Height = pageHdip, Background = Brushes.White };
-        var label = settings.DefectFormat == "100x75" ? CreateDefectLabel75(job.Label) : CreateLabel(job.Label);
+        var label = settings.DefectFormat == "100x75" ? CreateDefectLabel75(job.Label) : CreateDefectLabel(job.Label);
         label.Width = settings.DefectLabelWidthMm * DipPerMm; label.Height = settings.DefectLabelHeightMm * DipPerMm;
         if (settings.Rotate180) { label.RenderTransformOrigin = new Point(.5, .5); label.RenderTransform = new RotateTransform(180); }
         FixedPage.SetLeft(label, settings.DefectMarginLeftMm * DipPerMm);
@@ -328,7 +328,7 @@ public static class PrinterEngine
         dialog.PrintDocument(document.DocumentPaginator, name);
     }
 
-    private static Border CreateLabel(DefectLabelData data)
+    private static Border CreateDefectLabel(DefectLabelData data)
     {
         const double widthMm = 100, heightMm = 150;
         const double widthDip = widthMm * DipPerMm, heightDip = heightMm * DipPerMm;
