@@ -547,24 +547,24 @@ public static class PrinterEngine
     };
     private static string Short(string value, int max)
     {
-        var v = string.IsNullOrWhiteSpace(value) ? "Não informado" : value.Trim();
-        return v.Length <= max ? v : v[..max];
+        var text = string.IsNullOrWhiteSpace(value) ? "Não informado" : value.Trim();
+        return text.Length <= max ? text : text[..max];
     }
     private static string FullProcessor(string value, int max)
     {
-        var v = string.IsNullOrWhiteSpace(value) ? "Processador não informado" : value.Trim();
-        v = v.Replace("(R)", "", StringComparison.OrdinalIgnoreCase).Replace("(TM)", "", StringComparison.OrdinalIgnoreCase).Replace(" CPU", "", StringComparison.OrdinalIgnoreCase);
-        v = string.Join(' ', v.Split(' ', StringSplitOptions.RemoveEmptyEntries));
-        return Short(v, max);
+        var text = string.IsNullOrWhiteSpace(value) ? "Processador não informado" : value.Trim();
+        text = text.Replace("(R)", "", StringComparison.OrdinalIgnoreCase).Replace("(TM)", "", StringComparison.OrdinalIgnoreCase).Replace(" CPU", "", StringComparison.OrdinalIgnoreCase);
+        text = string.Join(' ', text.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        return Short(text, max);
     }
     private static string CompactProcessor(string value, int max)
     {
-        var v = string.IsNullOrWhiteSpace(value) ? "Processador não informado" : value.Trim();
-        v = v.Replace("(R)", "", StringComparison.OrdinalIgnoreCase).Replace("(TM)", "", StringComparison.OrdinalIgnoreCase).Replace(" CPU", "", StringComparison.OrdinalIgnoreCase);
-        int at = v.IndexOf(" @", StringComparison.OrdinalIgnoreCase); if (at > 0) v = v[..at];
-        int radeon = v.IndexOf(" with Radeon", StringComparison.OrdinalIgnoreCase); if (radeon > 0) v = v[..radeon];
-        v = string.Join(' ', v.Split(' ', StringSplitOptions.RemoveEmptyEntries));
-        return Short(v, max);
+        var text = string.IsNullOrWhiteSpace(value) ? "Processador não informado" : value.Trim();
+        text = text.Replace("(R)", "", StringComparison.OrdinalIgnoreCase).Replace("(TM)", "", StringComparison.OrdinalIgnoreCase).Replace(" CPU", "", StringComparison.OrdinalIgnoreCase);
+        int at = text.IndexOf(" @", StringComparison.OrdinalIgnoreCase); if (at > 0) text = text[..at];
+        int radeon = text.IndexOf(" with Radeon", StringComparison.OrdinalIgnoreCase); if (radeon > 0) text = text[..radeon];
+        text = string.Join(' ', text.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        return Short(text, max);
     }
     private static double FitFont(string value, double shortSize, double mediumSize, double longSize) => value.Length <= 10 ? shortSize : value.Length <= 14 ? mediumSize : longSize;
     private static string CompactDate(string value) => DateTime.TryParse(value, out var parsed) ? parsed.ToString("dd/MM/yy HH:mm") : Short(value, 16);
