@@ -57,12 +57,12 @@ namespace Lorvimex.PrintAgent
         private async Task RefreshPrintersAsync()
         {
             BottomStatus.Text = "Procurando impressoras e filas instaladas…";
-            var snapshot = await Task.Run(() => (PrinterEngine.GetInstalledPrinters(), PrinterEngine.DetectConnectedSupportedPrinter()));
+            var snapshot = await Task.Run(() => (Printers: PrinterEngine.GetInstalledPrinters(), Detected: PrinterEngine.DetectConnectedSupportedPrinter()));
             var savedAssetPrinter = _settings.AssetPrinterName ?? "";
             var savedDefectPrinter = _settings.PrinterName ?? "";
             AssetPrinterBox.Items.Clear();
             PrinterBox.Items.Clear();
-            foreach (var printer in snapshot.Item1)
+            foreach (var printer in snapshot.Printers)
             {
                 AssetPrinterBox.Items.Add(printer);
                 PrinterBox.Items.Add(printer);
@@ -71,18 +71,18 @@ namespace Lorvimex.PrintAgent
                 AssetPrinterBox.Items.Add(savedAssetPrinter);
             if (savedDefectPrinter.StartsWith("tcp://", StringComparison.OrdinalIgnoreCase) && !PrinterBox.Items.Contains(savedDefectPrinter))
                 PrinterBox.Items.Add(savedDefectPrinter);
-            SelectPrinter(AssetPrinterBox, savedAssetPrinter, snapshot.Item1.FirstOrDefault(name => name.Contains("L42", StringComparison.OrdinalIgnoreCase) && !name.Contains("FULL", StringComparison.OrdinalIgnoreCase) && !name.Contains("(Copiar", StringComparison.OrdinalIgnoreCase)) ?? snapshot.Item1.FirstOrDefault(name => name.Contains("L42", StringComparison.OrdinalIgnoreCase) && !name.Contains("FULL", StringComparison.OrdinalIgnoreCase)));
-            SelectPrinter(PrinterBox, savedDefectPrinter, snapshot.Item1.FirstOrDefault(name => name.Contains("FULL", StringComparison.OrdinalIgnoreCase) && !name.Contains("(Copiar", StringComparison.OrdinalIgnoreCase)) ?? snapshot.Item1.FirstOrDefault(name => name.Contains("FULL", StringComparison.OrdinalIgnoreCase)));
-            var detected = snapshot.Item2;
+            SelectPrinter(AssetPrinterBox, savedAssetPrinter, snapshot.Printers.FirstOrDefault(name => name.Contains("L42", StringComparison.OrdinalIgnoreCase) && !name.Contains("FULL", StringComparison.OrdinalIgnoreCase) && !name.Contains("(Copiar", StringComparison.OrdinalIgnoreCase)) ?? snapshot.Printers.FirstOrDefault(name => name.Contains("L42", StringComparison.OrdinalIgnoreCase) && !name.Contains("FULL", StringComparison.OrdinalIgnoreCase)));
+            SelectPrinter(PrinterBox, savedDefectPrinter, snapshot.Printers.FirstOrDefault(name => name.Contains("FULL", StringComparison.OrdinalIgnoreCase) && !name.Contains("(Copiar", StringComparison.OrdinalIgnoreCase)) ?? snapshot.Printers.FirstOrDefault(name => name.Contains("FULL", StringComparison.OrdinalIgnoreCase)));
+            var detected = snapshot.Detected;
             if (detected is not null)
             {
                 Select(ProfileBox, detected.ProfileKey);
-                BottomStatus.Text = $"{snapshot.Item1.Count} fila(s) encontrada(s). Patrimonial: {AssetPrinterBox.SelectedItem ?? "não selecionada"} · Caixa: {PrinterBox.SelectedItem ?? "não selecionada"}.";
+                BottomStatus.Text = $"{snapshot.Printers.Count} fila(s) encontrada(s). Patrimonial: {AssetPrinterBox.SelectedItem ?? "não selecionada"} · Caixa: {PrinterBox.SelectedItem ?? "não selecionada"}.";
             }
             else
             {
                 BottomStatus.Text = PrinterBox.Items.Count > 0
-                    ? $"{snapshot.Item1.Count} fila(s) encontrada(s). Patrimonial: {AssetPrinterBox.SelectedItem ?? "não selecionada"} · Caixa: {PrinterBox.SelectedItem ?? "não selecionada"}."
+                    ? $"{snapshot.Printers.Count} fila(s) encontrada(s). Patrimonial: {AssetPrinterBox.SelectedItem ?? "não selecionada"} · Caixa: {PrinterBox.SelectedItem ?? "não selecionada"}."
                     : "Nenhuma fila instalada. Conecte as impressoras ou informe o IP da impressora de caixa.";
             }
             UpdateHint();
