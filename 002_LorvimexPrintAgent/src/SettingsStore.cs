@@ -56,8 +56,8 @@ public sealed class SettingsStore
             }
         }
         catch { }
-        var v1 = MigrateEquipmentTestSettings();
-        if (v1 != null) { try { Save(v1); } catch { } return v1; }
+        var fromEquipmentTest = MigrateEquipmentTestSettings();
+        if (fromEquipmentTest != null) { try { Save(fromEquipmentTest); } catch { } return fromEquipmentTest; }
         return new AgentSettings { StartWithWindows = IsStartupEnabled() };
     }
 
@@ -94,20 +94,20 @@ public sealed class SettingsStore
             var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lorvimex", "EquipmentTest", "settings.json");
             if (!File.Exists(path)) return null;
             using var doc = JsonDocument.Parse(File.ReadAllText(path));
-            var r = doc.RootElement;
+            var root = doc.RootElement;
             return new AgentSettings
             {
-                PortalUrl = NormalizePortal(ReadString(r, "PortalBaseUrl", "https://label-portal.example")),
+                PortalUrl = NormalizePortal(ReadString(root, "PortalBaseUrl", "https://label-portal.example")),
                 StationName = Environment.MachineName,
-                Token = Unprotect(ReadString(r, "ProtectedPortalApiToken")),
-                AssetPrinterName = ReadString(r, "DefaultPrinterName"),
-                PrinterName = ReadString(r, "DefectPrinterName"),
+                Token = Unprotect(ReadString(root, "ProtectedPortalApiToken")),
+                AssetPrinterName = ReadString(root, "DefaultPrinterName"),
+                PrinterName = ReadString(root, "DefectPrinterName"),
                 PrinterSelectionConfigured = false,
                 AssetPrinterProfileKey = "elgin_l42",
                 PrinterProfileKey = "elgin_l42",
-                SensorMode = ReadString(r, "DefectSensorMode", "BlackMark"),
-                GapOrMarkMm = Number(r, "DefectGapOrMarkMm", 3d),
-                SensorOffsetMm = Number(r, "DefectSensorOffsetMm", 0d),
+                SensorMode = ReadString(root, "DefectSensorMode", "BlackMark"),
+                GapOrMarkMm = Number(root, "DefectGapOrMarkMm", 3d),
+                SensorOffsetMm = Number(root, "DefectSensorOffsetMm", 0d),
                 Rotate180 = false,
                 StartWithWindows = true,
                 AgentEnabled = true
