@@ -17,27 +17,27 @@ public partial class PrintSettingsWindow : Window
         Select(AssetFormatBox, settings.AssetFormat);
         Select(DefectFormatBox, settings.DefectFormat);
         Select(AssetSensorBox, settings.AssetSensorMode);
-        AssetLabelWidthBox.Text = F(settings.AssetLabelWidthMm);
-        AssetLabelHeightBox.Text = F(settings.AssetLabelHeightMm);
-        AssetPageWidthBox.Text = F(settings.AssetPageWidthMm);
-        AssetPageHeightBox.Text = F(settings.AssetPageHeightMm);
-        AssetMarginLeftBox.Text = F(settings.AssetMarginLeftMm);
-        AssetMarginTopBox.Text = F(settings.AssetMarginTopMm);
+        AssetLabelWidthBox.Text = Format(settings.AssetLabelWidthMm);
+        AssetLabelHeightBox.Text = Format(settings.AssetLabelHeightMm);
+        AssetPageWidthBox.Text = Format(settings.AssetPageWidthMm);
+        AssetPageHeightBox.Text = Format(settings.AssetPageHeightMm);
+        AssetMarginLeftBox.Text = Format(settings.AssetMarginLeftMm);
+        AssetMarginTopBox.Text = Format(settings.AssetMarginTopMm);
         AssetColumnsBox.Text = settings.AssetColumns.ToString(CultureInfo.CurrentCulture);
-        AssetGapBox.Text = F(settings.AssetHorizontalGapMm);
-        AssetFontScaleBox.Text = F(settings.AssetFontScale * 100d);
-        AssetSensorGapBox.Text = F(settings.AssetGapOrMarkMm);
+        AssetGapBox.Text = Format(settings.AssetHorizontalGapMm);
+        AssetFontScaleBox.Text = Format(settings.AssetFontScale * 100d);
+        AssetSensorGapBox.Text = Format(settings.AssetGapOrMarkMm);
         AssetRotateCheck.IsChecked = settings.AssetRotate180;
-        DefectLabelWidthBox.Text = F(settings.DefectLabelWidthMm);
-        DefectLabelHeightBox.Text = F(settings.DefectLabelHeightMm);
-        DefectPageWidthBox.Text = F(settings.DefectPageWidthMm);
-        DefectPageHeightBox.Text = F(settings.DefectPageHeightMm);
-        DefectMarginLeftBox.Text = F(settings.DefectMarginLeftMm);
-        DefectMarginTopBox.Text = F(settings.DefectMarginTopMm);
+        DefectLabelWidthBox.Text = Format(settings.DefectLabelWidthMm);
+        DefectLabelHeightBox.Text = Format(settings.DefectLabelHeightMm);
+        DefectPageWidthBox.Text = Format(settings.DefectPageWidthMm);
+        DefectPageHeightBox.Text = Format(settings.DefectPageHeightMm);
+        DefectMarginLeftBox.Text = Format(settings.DefectMarginLeftMm);
+        DefectMarginTopBox.Text = Format(settings.DefectMarginTopMm);
         _ready = true;
     }
 
-    private static string F(double value) => value.ToString("0.##", CultureInfo.CurrentCulture);
+    private static string Format(double value) => value.ToString("0.##", CultureInfo.CurrentCulture);
     private static string SelectedTag(ComboBox box) => (box.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? string.Empty;
 
     private static void Select(ComboBox box, string tag)
@@ -56,11 +56,11 @@ public partial class PrintSettingsWindow : Window
         if (!_ready) return;
         if (SelectedTag(AssetFormatBox) == "100x75")
         {
-            AssetLabelWidthBox.Text = "100"; AssetLabelHeightBox.Text = "75"; AssetPageWidthBox.Text = F(102.5); AssetPageHeightBox.Text = "75"; AssetMarginLeftBox.Text = F(1.25); AssetMarginTopBox.Text = "0"; AssetColumnsBox.Text = "1"; AssetGapBox.Text = "0"; AssetFontScaleBox.Text = "100";
+            AssetLabelWidthBox.Text = "100"; AssetLabelHeightBox.Text = "75"; AssetPageWidthBox.Text = Format(102.5); AssetPageHeightBox.Text = "75"; AssetMarginLeftBox.Text = Format(1.25); AssetMarginTopBox.Text = "0"; AssetColumnsBox.Text = "1"; AssetGapBox.Text = "0"; AssetFontScaleBox.Text = "100";
         }
         else
         {
-            AssetLabelWidthBox.Text = "34"; AssetLabelHeightBox.Text = F(21.5); AssetPageWidthBox.Text = "105"; AssetPageHeightBox.Text = "25"; AssetMarginLeftBox.Text = F(1.7); AssetMarginTopBox.Text = "0"; AssetColumnsBox.Text = "3"; AssetGapBox.Text = "0"; AssetFontScaleBox.Text = "100";
+            AssetLabelWidthBox.Text = "34"; AssetLabelHeightBox.Text = Format(21.5); AssetPageWidthBox.Text = "105"; AssetPageHeightBox.Text = "25"; AssetMarginLeftBox.Text = Format(1.7); AssetMarginTopBox.Text = "0"; AssetColumnsBox.Text = "3"; AssetGapBox.Text = "0"; AssetFontScaleBox.Text = "100";
         }
     }
 
@@ -69,8 +69,8 @@ public partial class PrintSettingsWindow : Window
         if (!_ready) return;
         var height = SelectedTag(DefectFormatBox) == "100x75" ? 75 : 150;
         DefectLabelWidthBox.Text = "100"; DefectLabelHeightBox.Text = height.ToString(CultureInfo.CurrentCulture);
-        DefectPageWidthBox.Text = F(102.5); DefectPageHeightBox.Text = height.ToString(CultureInfo.CurrentCulture);
-        DefectMarginLeftBox.Text = F(1.25); DefectMarginTopBox.Text = "0";
+        DefectPageWidthBox.Text = Format(102.5); DefectPageHeightBox.Text = height.ToString(CultureInfo.CurrentCulture);
+        DefectMarginLeftBox.Text = Format(1.25); DefectMarginTopBox.Text = "0";
     }
 
     private static double Number(TextBox box, string label, double min, double max)
