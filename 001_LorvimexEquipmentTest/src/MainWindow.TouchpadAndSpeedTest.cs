@@ -16,7 +16,7 @@ namespace Lorvimex.EquipmentTest;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record SessionTest(
+    private sealed record SessionTest(
         string Id,
         TestStatus Status,
         string Detail,
