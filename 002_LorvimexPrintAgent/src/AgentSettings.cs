@@ -89,7 +89,7 @@ public sealed record NetworkPrinterConnection(bool DirectTcp, string Model, stri
 /// </summary>
 public static class NetworkPrinterProbe
 {
-    private const int DefaultPort = 9100;
+    internal const int DefaultPort = 9100;
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(3);
 
     public static async Task<NetworkPrinterConnection> ProbeAsync(string address, string profileName)

@@ -644,7 +644,7 @@ public static class PrinterEngine
         {
             var uri = new Uri(printer);
             using var client = new TcpClient();
-            client.Connect(uri.Host, uri.Port > 0 ? uri.Port : 9100);
+            client.Connect(uri.Host, uri.Port > 0 ? uri.Port : NetworkPrinterProbe.DefaultPort);
             using var tcp = client.GetStream();
             tcp.Write(bytes);
             tcp.Flush();
