@@ -133,8 +133,10 @@ public class DeviceMonitoringServiceTests
 
 public class PowerButtonGuardTests
 {
-    [Fact]
-    public void OriginalActionIsRestoredFromLocalizedPowercfg()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)] // the AC change went through, then the DC change failed
+    public void OriginalActionIsRestoredFromLocalizedPowercfg(bool dcChangeFails)
     {
         // powercfg.exe found on PATH: a script that prints the Portuguese query and records every call.
         using var folder = new TempFolder();
@@ -151,13 +153,13 @@ public class PowerButtonGuardTests
                 Índice de Configuração de Energia CC Atual: 0x00000001
             """);
         var script = Path.Combine(folder.Path, "powercfg.exe");
-        File.WriteAllText(script, $"#!/bin/sh\necho \"$*\" >> '{log}'\n[ \"$1\" = /QUERY ] && cat '{folder.Path}/query.txt'\nexit 0\n");
+        File.WriteAllText(script, $"#!/bin/sh\necho \"$*\" >> '{log}'\n[ \"$1\" = /QUERY ] && cat '{folder.Path}/query.txt'\n{(dcChangeFails ? "[ \"$1\" = /SETDCVALUEINDEX ] && [ \"$5\" = 0 ] && exit 1\n" : "")}exit 0\n");
         if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserExecute);
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", folder.Path + Path.PathSeparator + path);
         try
         {
-            using (var guard = PowerButtonGuard.TryActivate()) Assert.True(guard.Active);
+            using (var guard = PowerButtonGuard.TryActivate()) Assert.Equal(!dcChangeFails, guard.Active);
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
 
