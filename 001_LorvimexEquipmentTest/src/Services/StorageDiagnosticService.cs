@@ -79,17 +79,26 @@ public sealed class StorageDiagnosticService
             foreach (System.Management.ManagementObject d in searcher.Get())
             {
                 var index = Convert.ToInt32(d["Index"]);
-                var device = Convert.ToString(d["DeviceID"]) ?? $@"\\.\PhysicalDrive{index}";
-                var model = (Convert.ToString(d["Model"]) ?? "Unidade sem nome").Trim();
-                var serial = (Convert.ToString(d["SerialNumber"]) ?? "Não informado").Trim();
-                var iface = (Convert.ToString(d["InterfaceType"]) ?? "Não informado").Trim();
-                var size = d["Size"] == null ? 0 : Convert.ToInt64(d["Size"]);
-                var wmiOk = string.Equals(Convert.ToString(d["Status"]), "OK", StringComparison.OrdinalIgnoreCase);
-                var rich = smartctl == null ? null : ReadSmart(smartctl, index, device, model, serial, iface, size);
-                drives.Add(rich ?? new SmartDriveResult(index, device, model, serial, iface, size,
-                    wmiOk, false, null, null, null, null, null, null,
-                    wmiOk ? "WMI reporta OK; SMART detalhado indisponível" : $"WMI reporta {d["Status"] ?? "estado desconhecido"}"));
-                d.Dispose();
+                // Uma unidade que falha entra como não lida, com o erro, e não interrompe a leitura das seguintes.
+                try
+                {
+                    var device = Convert.ToString(d["DeviceID"]) ?? $@"\\.\PhysicalDrive{index}";
+                    var model = (Convert.ToString(d["Model"]) ?? "Unidade sem nome").Trim();
+                    var serial = (Convert.ToString(d["SerialNumber"]) ?? "Não informado").Trim();
+                    var iface = (Convert.ToString(d["InterfaceType"]) ?? "Não informado").Trim();
+                    var size = d["Size"] == null ? 0 : Convert.ToInt64(d["Size"]);
+                    var wmiOk = string.Equals(Convert.ToString(d["Status"]), "OK", StringComparison.OrdinalIgnoreCase);
+                    var rich = smartctl == null ? null : ReadSmart(smartctl, index, device, model, serial, iface, size);
+                    drives.Add(rich ?? new SmartDriveResult(index, device, model, serial, iface, size,
+                        wmiOk, false, null, null, null, null, null, null,
+                        wmiOk ? "WMI reporta OK; SMART detalhado indisponível" : $"WMI reporta {d["Status"] ?? "estado desconhecido"}"));
+                }
+                catch (Exception ex)
+                {
+                    drives.Add(new SmartDriveResult(index, $@"\\.\PhysicalDrive{index}", "Unidade sem nome", "Não informado", "Não informado", 0,
+                        false, false, null, null, null, null, null, null, "Falha ao ler a unidade: " + ex.Message));
+                }
+                finally { d.Dispose(); }
             }
         }
         catch { }
