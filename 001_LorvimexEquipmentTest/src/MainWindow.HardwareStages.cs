@@ -43,7 +43,7 @@ public partial class MainWindow
             _batteryRuntimeMinutes = window.Result.Minutes; _batteryTestProfile = window.Result.Profile; _batteryRuntimeEstimated = window.Result.Estimated;
             _batteryTestedAt = window.Result.TestedAt;
             _current.Detail = $"Carga {_hardware.BatteryPercent?.ToString() ?? "—"}% · saúde {_hardware.BatteryHealthPercent?.ToString() ?? "não exposta"}% · autonomia {FormatBatteryRuntime(window.Result.Minutes)} · {window.Result.Profile}{(window.Result.Estimated ? " (estimada)" : "")}";
-            _current.Status = TestStatus.Passed;
+            _current.Status = ok ? TestStatus.Passed : TestStatus.Failed; // mesma regra do redesenho da etapa: a autonomia não aprova bateria ausente ou com saúde baixa
             UpdateStatusBadge(); UpdateProgress(); SaveSession(); RenderCurrent();
         }, true));
         UpdateStatusBadge();
