@@ -28,7 +28,7 @@ namespace Lorvimex.EquipmentTest
                 foreach (var item in VisualGroupsFor(_profile.Kind).SelectMany(x => x.Items))
                 {
                     var defective = _visualDefects.Contains(item);
-                    var status = visual.Status == TestStatus.Skipped ? visual.StatusLabel : defective ? "Reprovado" : visual.Status is TestStatus.Passed or TestStatus.PassedWithNotes ? "Aprovado" : visual.StatusLabel;
+                    var status = visual.Status == TestStatus.Skipped ? visual.StatusLabel : defective ? "Reprovado" : visual.Status is TestStatus.Passed or TestStatus.PassedWithNotes || visual.Status == TestStatus.Failed && _visualDefects.Count > 0 ? "Aprovado" : visual.StatusLabel;
                     var key = VisualComponentKey(item); result.Add(new ComponentAssessmentRecord(VisualDefectKey(item), ComponentName(key), "Visual", status, defective ? item : "Verificado sem avaria: " + item));
                 }
                 if (visual.Status == TestStatus.Failed && _visualDefects.Count == 0) AddAssessment("visual_general", "Visual", "Reprovado", visual.Detail, result);
