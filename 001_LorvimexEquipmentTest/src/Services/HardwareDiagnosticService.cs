@@ -355,7 +355,7 @@ public sealed class HardwareDiagnosticService
         if (text.Contains("gaming") || text.Contains("gamer")) return EquipmentKind.Gamer;
         if (new[] { 8, 9, 10, 11, 12, 14, 18, 21, 30, 31, 32 }.Contains(chassis) ||
             pcSystemType == "2" ||
-            hints.LastOrDefault() is true)
+            hints.LastOrDefault() is true && !new[] { 3, 4, 5, 6, 7, 15, 16, 23, 24 }.Contains(chassis)) // bateria (ex.: nobreak USB) não faz de um gabinete desktop um notebook
             return EquipmentKind.Notebook;
         if (new[] { 3, 4, 5, 6, 7, 15, 16, 23, 24 }.Contains(chassis) ||
             pcSystemType is "1" or "3" or "4" or "5")
