@@ -20,6 +20,7 @@ public partial class PixelTestWindow : Window
         _remaining = secondsPerPhase;
         _timer.Tick += Timer_Tick;
         Loaded += (_, _) => { Focus(); UpdateLabel(); _timer.Start(); };
+        Closed += (_, _) => _timer.Stop();
     }
 
     private void Timer_Tick(object? sender, EventArgs e)
