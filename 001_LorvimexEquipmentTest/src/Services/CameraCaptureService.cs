@@ -20,7 +20,8 @@ public sealed class CameraCaptureService : IDisposable
     {
         Stop();
         _cts = new CancellationTokenSource();
-        _worker = Task.Run(() => CaptureLoop(_cts.Token));
+        var token = _cts.Token;
+        _worker = Task.Run(() => CaptureLoop(token));
     }
 
     private void CaptureLoop(CancellationToken token)
