@@ -230,14 +230,16 @@ public partial class MainWindow
         var canvas = new Canvas { Background = FindBrush("BgCard"), Width = 430, Height = 240, Cursor = System.Windows.Input.Cursors.Cross };
         var pad = new Border { Child = canvas, BorderBrush = FindBrush("Line"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(14), HorizontalAlignment = HorizontalAlignment.Center };
 
+        var cells = new HashSet<(int, int)>(); // quadros de 30 px tocados: 15 x 8 = 120 na área de 430 x 240
         canvas.MouseMove += (_, e) =>
         {
             var point = e.GetPosition(canvas);
+            if (!cells.Add(((int)(point.X / 30), (int)(point.Y / 30)))) return;
             var cell = new Rectangle { Width = 30, Height = 30, Fill = new SolidColorBrush(Color.FromArgb(45, 37, 99, 235)), IsHitTestVisible = false };
             Canvas.SetLeft(cell, Math.Max(0, point.X - 15)); Canvas.SetTop(cell, Math.Max(0, point.Y - 15));
             canvas.Children.Add(cell);
-            int painted = canvas.Children.Count;
-            status.Text = $"Cobertura visual: {Math.Min(100, painted * 100 / 150)}% · clique nos dois botões";
+            int painted = cells.Count;
+            status.Text = $"Cobertura visual: {Math.Min(100, painted * 100 / 120)}% · clique nos dois botões";
         };
         canvas.MouseDown += (_, e) =>
         {
@@ -247,8 +249,11 @@ public partial class MainWindow
                 System.Windows.Input.MouseButton.Right => "Botão direito identificado",
                 _ => status.Text
             };
-            if (canvas.Children.OfType<TextBlock>().All(x => !x.Text.Contains("identificado")))
-                canvas.Children.Add(new TextBlock { Text = e.ChangedButton == System.Windows.Input.MouseButton.Left ? "ESQUERDO" : "DIREITO", Foreground = System.Windows.Media.Brushes.White, FontSize = 14, FontWeight = FontWeights.Bold, Margin = new Thickness(16) });
+            _touchpadLeft |= e.ChangedButton == System.Windows.Input.MouseButton.Left;
+            _touchpadRight |= e.ChangedButton == System.Windows.Input.MouseButton.Right;
+            var button = e.ChangedButton == System.Windows.Input.MouseButton.Left ? "ESQUERDO" : "DIREITO";
+            if (e.ChangedButton is System.Windows.Input.MouseButton.Left or System.Windows.Input.MouseButton.Right && canvas.Children.OfType<TextBlock>().All(x => x.Text != button))
+                canvas.Children.Add(new TextBlock { Text = button, Foreground = System.Windows.Media.Brushes.White, FontSize = 14, FontWeight = FontWeights.Bold, Margin = new Thickness(16) });
         };
         StageHost.Children.Add(status);
         StageHost.Children.Add(pad);
