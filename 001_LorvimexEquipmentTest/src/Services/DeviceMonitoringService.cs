@@ -139,7 +139,7 @@ public sealed class DeviceMonitoringService : IDisposable
             {
                 var id = Convert.ToString(device["PNPDeviceID"]) ?? "";
                 if (id == "" || id.Contains("ROOT_HUB", StringComparison.OrdinalIgnoreCase) || id.Contains("&MI_", StringComparison.OrdinalIgnoreCase)) continue;
-                var name = Convert.ToString(device["Name"]) ?? Convert.ToString(device["Description"]) ?? id;
+                var name = device["Name"] as string ?? device["Description"] as string ?? id;
                 var errorCode = device["ConfigManagerErrorCode"] is null ? 0u : Convert.ToUInt32(device["ConfigManagerErrorCode"]);
                 devices.Add(new UsbDeviceState(id, name, locate ? LocationPath(device) : "", errorCode == 0, errorCode));
             }

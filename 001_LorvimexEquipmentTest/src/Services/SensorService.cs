@@ -74,7 +74,7 @@ public sealed class SensorService : IDisposable
                 float celsius = Convert.ToSingle(item["CurrentTemperature"]) / 10f - 273.15f;
                 if (celsius is > 0 and < 130)
                 {
-                    AddUnique(readings, new SensorReading("ACPI / Firmware", Convert.ToString(item["InstanceName"]) ?? "Zona térmica", SensorType.Temperature, celsius));
+                    AddUnique(readings, new SensorReading("ACPI / Firmware", item["InstanceName"] as string ?? "Zona térmica", SensorType.Temperature, celsius));
                 }
                 item.Dispose();
             }
@@ -108,7 +108,7 @@ public sealed class SensorService : IDisposable
             using var query = new ManagementObjectSearcher(@"root\dcim\sysman", "SELECT ElementName, CurrentReading, BaseUnits, UnitModifier FROM DCIM_NumericSensor");
             foreach (ManagementObject item in query.Get())
             {
-                string name = Convert.ToString(item["ElementName"]) ?? "Sensor Dell";
+                string name = item["ElementName"] as string ?? "Sensor Dell";
                 if (!double.TryParse(Convert.ToString(item["CurrentReading"]), out double current))
                 {
                     item.Dispose();

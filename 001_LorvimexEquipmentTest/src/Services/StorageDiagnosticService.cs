@@ -82,10 +82,10 @@ public sealed class StorageDiagnosticService
                 // Uma unidade que falha entra como não lida, com o erro, e não interrompe a leitura das seguintes.
                 try
                 {
-                    var device = Convert.ToString(d["DeviceID"]) ?? $@"\\.\PhysicalDrive{index}";
-                    var model = (Convert.ToString(d["Model"]) ?? "Unidade sem nome").Trim();
-                    var serial = (Convert.ToString(d["SerialNumber"]) ?? "Não informado").Trim();
-                    var iface = (Convert.ToString(d["InterfaceType"]) ?? "Não informado").Trim();
+                    var device = d["DeviceID"] as string ?? $@"\\.\PhysicalDrive{index}";
+                    var model = (d["Model"] as string ?? "Unidade sem nome").Trim();
+                    var serial = (d["SerialNumber"] as string ?? "Não informado").Trim();
+                    var iface = (d["InterfaceType"] as string ?? "Não informado").Trim();
                     var size = d["Size"] == null ? 0 : Convert.ToInt64(d["Size"]);
                     var wmiOk = string.Equals(Convert.ToString(d["Status"]), "OK", StringComparison.OrdinalIgnoreCase);
                     var rich = smartctl == null ? null : ReadSmart(smartctl, index, device, model, serial, iface, size);
