@@ -69,14 +69,17 @@ public sealed class SensorService : IDisposable
         try
         {
             using var thermal = new ManagementObjectSearcher(@"root\wmi", "SELECT InstanceName, CurrentTemperature FROM MSAcpi_ThermalZoneTemperature");
-            foreach (ManagementObject item in thermal.Get())
+            using var thermalResults = thermal.Get();
+            foreach (ManagementObject item in thermalResults)
             {
-                float celsius = Convert.ToSingle(item["CurrentTemperature"]) / 10f - 273.15f;
-                if (celsius is > 0 and < 130)
+                using (item)
                 {
-                    AddUnique(readings, new SensorReading("ACPI / Firmware", item["InstanceName"] as string ?? "Zona térmica", SensorType.Temperature, celsius));
+                    float celsius = Convert.ToSingle(item["CurrentTemperature"]) / 10f - 273.15f;
+                    if (celsius is > 0 and < 130)
+                    {
+                        AddUnique(readings, new SensorReading("ACPI / Firmware", item["InstanceName"] as string ?? "Zona térmica", SensorType.Temperature, celsius));
+                    }
                 }
-                item.Dispose();
             }
         }
         catch
@@ -86,14 +89,17 @@ public sealed class SensorService : IDisposable
         try
         {
             using var fan = new ManagementObjectSearcher(@"root\cimv2", "SELECT Name, DeviceID, DesiredSpeed FROM Win32_Fan");
-            foreach (ManagementObject item in fan.Get())
+            using var fanResults = fan.Get();
+            foreach (ManagementObject item in fanResults)
             {
-                float rpm = item["DesiredSpeed"] is null ? 0 : Convert.ToSingle(item["DesiredSpeed"]);
-                if (rpm is > 0 and < 30000)
+                using (item)
                 {
-                    AddUnique(readings, new SensorReading("WMI / Placa-mãe", $"{item["Name"] ?? "Cooler"} {item["DeviceID"]}".Trim(), SensorType.Fan, rpm));
+                    float rpm = item["DesiredSpeed"] is null ? 0 : Convert.ToSingle(item["DesiredSpeed"]);
+                    if (rpm is > 0 and < 30000)
+                    {
+                        AddUnique(readings, new SensorReading("WMI / Placa-mãe", $"{item["Name"] ?? "Cooler"} {item["DeviceID"]}".Trim(), SensorType.Fan, rpm));
+                    }
                 }
-                item.Dispose();
             }
         }
         catch
@@ -106,30 +112,32 @@ public sealed class SensorService : IDisposable
         try
         {
             using var query = new ManagementObjectSearcher(@"root\dcim\sysman", "SELECT ElementName, CurrentReading, BaseUnits, UnitModifier FROM DCIM_NumericSensor");
-            foreach (ManagementObject item in query.Get())
+            using var queryResults = query.Get();
+            foreach (ManagementObject item in queryResults)
             {
-                string name = item["ElementName"] as string ?? "Sensor Dell";
-                if (!double.TryParse(Convert.ToString(item["CurrentReading"]), out double current))
+                using (item)
                 {
-                    item.Dispose();
-                    continue;
+                    string name = item["ElementName"] as string ?? "Sensor Dell";
+                    if (!double.TryParse(Convert.ToString(item["CurrentReading"]), out double current))
+                    {
+                        continue;
+                    }
+                    int modifier = item["UnitModifier"] is null ? 0 : Convert.ToInt32(item["UnitModifier"]);
+                    float value = (float)(current * Math.Pow(10, modifier));
+                    int units = item["BaseUnits"] is null ? 0 : Convert.ToInt32(item["BaseUnits"]);
+                    bool temperature = name.Contains("temperature", StringComparison.OrdinalIgnoreCase) || units is 2 or 3 or 4;
+                    if (temperature)
+                    {
+                        // BaseUnits: 2=°C, 3=°F, 4=Kelvin.
+                        if (units == 3) value = (value - 32) * 5 / 9;
+                        if (units == 4) value -= 273.15f;
+                        if (value is > 0 and < 130) AddUnique(readings, new SensorReading("Dell Command | Monitor", name, SensorType.Temperature, value));
+                    }
+                    else if (name.Contains("fan", StringComparison.OrdinalIgnoreCase) || name.Contains("cooling", StringComparison.OrdinalIgnoreCase))
+                    {
+                        if (value is > 0 and < 30000) AddUnique(readings, new SensorReading("Dell Command | Monitor", name, SensorType.Fan, value));
+                    }
                 }
-                int modifier = item["UnitModifier"] is null ? 0 : Convert.ToInt32(item["UnitModifier"]);
-                float value = (float)(current * Math.Pow(10, modifier));
-                int units = item["BaseUnits"] is null ? 0 : Convert.ToInt32(item["BaseUnits"]);
-                bool temperature = name.Contains("temperature", StringComparison.OrdinalIgnoreCase) || units is 2 or 3 or 4;
-                if (temperature)
-                {
-                    // BaseUnits: 2=°C, 3=°F, 4=Kelvin.
-                    if (units == 3) value = (value - 32) * 5 / 9;
-                    if (units == 4) value -= 273.15f;
-                    if (value is > 0 and < 130) AddUnique(readings, new SensorReading("Dell Command | Monitor", name, SensorType.Temperature, value));
-                }
-                else if (name.Contains("fan", StringComparison.OrdinalIgnoreCase) || name.Contains("cooling", StringComparison.OrdinalIgnoreCase))
-                {
-                    if (value is > 0 and < 30000) AddUnique(readings, new SensorReading("Dell Command | Monitor", name, SensorType.Fan, value));
-                }
-                item.Dispose();
             }
         }
         catch
