@@ -133,7 +133,8 @@ public sealed class DeviceMonitoringService : IDisposable
     {
         var devices = new List<UsbDeviceState>();
         using var searcher = new ManagementObjectSearcher(@"root\cimv2", @"SELECT * FROM Win32_PnPEntity WHERE PNPDeviceID LIKE 'USB\\%'");
-        foreach (ManagementObject device in searcher.Get())
+        using var results = searcher.Get();
+        foreach (ManagementObject device in results)
         {
             using (device)
             {
@@ -174,7 +175,8 @@ public sealed class DeviceMonitoringService : IDisposable
         {
             using var searcher = new ManagementObjectSearcher(@"root\cimv2", "SELECT GUID FROM Win32_NetworkAdapter WHERE PhysicalAdapter = TRUE");
             var ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (ManagementObject adapter in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementObject adapter in results)
             {
                 using (adapter)
                 {

@@ -315,12 +315,15 @@ public sealed class HardwareDiagnosticService
         try
         {
             using var searcher = new ManagementObjectSearcher(scope, query);
-            foreach (var item in searcher.Get())
+            using var results = searcher.Get();
+            foreach (var item in results)
             {
-                var row = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
-                foreach (PropertyData property in item.Properties) row[property.Name] = property.Value;
-                rows.Add(row);
-                item.Dispose();
+                using (item)
+                {
+                    var row = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
+                    foreach (PropertyData property in item.Properties) row[property.Name] = property.Value;
+                    rows.Add(row);
+                }
             }
         }
         catch { }

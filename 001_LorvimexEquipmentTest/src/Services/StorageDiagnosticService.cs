@@ -76,7 +76,8 @@ public sealed class StorageDiagnosticService
         {
             using var searcher = new System.Management.ManagementObjectSearcher(
                 "root\\cimv2", "SELECT Index, DeviceID, Model, SerialNumber, InterfaceType, Size, Status FROM Win32_DiskDrive");
-            foreach (System.Management.ManagementObject d in searcher.Get())
+            using var results = searcher.Get();
+            foreach (System.Management.ManagementObject d in results)
             {
                 var index = Convert.ToInt32(d["Index"]);
                 // Uma unidade que falha entra como não lida, com o erro, e não interrompe a leitura das seguintes.
