@@ -166,7 +166,7 @@ public static class PrinterEngine
             else PrintAssetWithDriver(settings, job);
             return;
         }
-        ValidatePrinter(settings.PrinterName, "de caixa / defeitos", true);
+        ValidatePrinter(settings.PrinterName, "de caixa / defeitos", SupportsRawEpl(settings.PrinterProfileKey));
         if (SupportsRawEpl(settings.PrinterProfileKey)) PrintRawEpl(settings, job);
         else PrintDefectWithDriver(settings, job);
     }
@@ -176,7 +176,7 @@ public static class PrinterEngine
         if (string.IsNullOrWhiteSpace(printer)) throw new InvalidOperationException("Selecione a impressora " + purpose + ".");
         if (printer.StartsWith("tcp://", StringComparison.OrdinalIgnoreCase))
         {
-            if (!allowNetwork) throw new InvalidOperationException("A impressora patrimonial precisa de uma fila instalada no Windows.");
+            if (!allowNetwork) throw new InvalidOperationException("A impressora " + purpose + " precisa de uma fila instalada no Windows.");
             return;
         }
         if (printer.StartsWith(@"\\", StringComparison.Ordinal))
