@@ -300,7 +300,8 @@ public static class PrinterEngine
         lock (CalibrationSync) first = CalibratedPrinters.Add(printer);
         if (!force && !first) return;
         AgentLog.Write("Calibrando o sensor da impressora " + purpose + ": " + printer, null);
-        SendRaw(printer, Encoding.ASCII.GetBytes("xa\r\n"), "LORVIMEX · Calibração automática · " + purpose);
+        try { SendRaw(printer, Encoding.ASCII.GetBytes("xa\r\n"), "LORVIMEX · Calibração automática · " + purpose); }
+        catch { lock (CalibrationSync) CalibratedPrinters.Remove(printer); throw; } // o próximo trabalho tenta calibrar de novo
         Thread.Sleep(6000);
     }
 
