@@ -46,8 +46,11 @@ public static class PrinterEngine
                 EnumeratedPrintQueueTypes.Connections,
             }))
             {
-                var name = string.IsNullOrWhiteSpace(queue.FullName) ? queue.Name : queue.FullName;
-                if (!string.IsNullOrWhiteSpace(name)) result.Add(name.Trim());
+                using (queue)
+                {
+                    var name = string.IsNullOrWhiteSpace(queue.FullName) ? queue.Name : queue.FullName;
+                    if (!string.IsNullOrWhiteSpace(name)) result.Add(name.Trim());
+                }
             }
         }
         catch
@@ -315,9 +318,10 @@ public static class PrinterEngine
             return server.GetPrintQueue(parts[1]);
         }
         using var local = new LocalPrintServer();
-        return local.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
-            .FirstOrDefault(q => string.Equals(q.FullName, printerName, StringComparison.OrdinalIgnoreCase) || string.Equals(q.Name, printerName, StringComparison.OrdinalIgnoreCase))
-            ?? throw new InvalidOperationException("Fila do Windows não encontrada.");
+        var queues = local.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections }).ToList();
+        var queue = queues.FirstOrDefault(q => string.Equals(q.FullName, printerName, StringComparison.OrdinalIgnoreCase) || string.Equals(q.Name, printerName, StringComparison.OrdinalIgnoreCase));
+        foreach (var other in queues.Where(q => q != queue)) other.Dispose();
+        return queue ?? throw new InvalidOperationException("Fila do Windows não encontrada.");
     }
 
     private static void PrintDocument(PrintQueue queue, FixedDocument document, double width, double height, string name, int copies)
