@@ -16,11 +16,14 @@ public static class AgentLog
         {
             Directory.CreateDirectory(FolderPath);
             string path = Path.Combine(FolderPath, "agent.log");
-            if (File.Exists(path) && new FileInfo(path).Length > 2 * 1024 * 1024)
+            lock (Sync)
             {
-                string old = Path.Combine(FolderPath, "agent.previous.log");
-                if (File.Exists(old)) File.Delete(old);
-                File.Move(path, old);
+                if (File.Exists(path) && new FileInfo(path).Length > 2 * 1024 * 1024)
+                {
+                    string old = Path.Combine(FolderPath, "agent.previous.log");
+                    if (File.Exists(old)) File.Delete(old);
+                    File.Move(path, old);
+                }
             }
 
             string text = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {message}{(exception is null ? "" : Environment.NewLine + exception)}{Environment.NewLine}";

@@ -69,3 +69,31 @@ public class SettingsStoreTests
         Assert.Equal("https://label-portal.example", SettingsStore.NormalizePortal(value));
     }
 }
+
+public class AgentLogTests
+{
+    [Fact]
+    public void EntriesWrittenAtOnceWhenTheLogIsFullAreAllKept()
+    {
+        // The log lives under LocalApplicationData, which XDG_DATA_HOME points at a temp folder on Linux, where the tests run.
+        using var folder = new TempFolder();
+        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder.Path);
+        try
+        {
+            Directory.CreateDirectory(AgentLog.FolderPath);
+            for (int round = 0; round < 10; round++)
+            {
+                File.WriteAllText(Path.Combine(AgentLog.FolderPath, "agent.log"), new string('x', 2 * 1024 * 1024 + 1));
+                using var start = new Barrier(8);
+                var writers = Enumerable.Range(0, 8).Select(i => new Thread(() => { start.SignalAndWait(); AgentLog.Write($"entrada {round}-{i}"); })).ToList();
+                writers.ForEach(x => x.Start());
+                writers.ForEach(x => x.Join());
+
+                var text = File.ReadAllText(Path.Combine(AgentLog.FolderPath, "agent.log")) + File.ReadAllText(Path.Combine(AgentLog.FolderPath, "agent.previous.log"));
+                for (int i = 0; i < 8; i++) Assert.Contains($"entrada {round}-{i}", text);
+            }
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous); }
+    }
+}
