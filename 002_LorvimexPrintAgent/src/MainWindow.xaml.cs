@@ -196,6 +196,9 @@ namespace Lorvimex.PrintAgent
 
         private void SaveValues()
         {
+            // Valida antes de escrever: um espaço recusado não deixa as configurações em uso meio alteradas.
+            if (!double.TryParse(GapBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out var gap) || gap < 0 || gap > 30)
+                throw new InvalidOperationException("Informe um espaço ou tarja entre 0 e 30 mm.");
             _settings.PortalUrl = SettingsStore.NormalizePortal(PortalBox.Text);
             _settings.StationName = string.IsNullOrWhiteSpace(StationNameBox.Text) ? Environment.MachineName : StationNameBox.Text.Trim();
             _settings.AssetPrinterName = Convert.ToString(AssetPrinterBox.SelectedItem)?.Trim() ?? "";
@@ -206,8 +209,6 @@ namespace Lorvimex.PrintAgent
             _settings.AssetPrinterProfileKey = AssetProfileKey();
             _settings.PrinterProfileKey = ProfileKey();
             _settings.SensorMode = (SensorBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "BlackMark";
-            if (!double.TryParse(GapBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out var gap) || gap < 0 || gap > 30)
-                throw new InvalidOperationException("Informe um espaço ou tarja entre 0 e 30 mm.");
             _settings.GapOrMarkMm = gap;
             _settings.Rotate180 = RotateCheck.IsChecked == true;
             _settings.AgentEnabled = EnabledCheck.IsChecked == true;

@@ -82,6 +82,8 @@ public partial class PrintSettingsWindow : Window
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
+        // As configurações são as do agente em uso: um valor recusado devolve todas às de antes, para que nada fique meio salvo.
+        var before = typeof(AgentSettings).GetProperties().ToDictionary(x => x, x => x.GetValue(_settings));
         try
         {
             _settings.AssetFormat = SelectedTag(AssetFormatBox);
@@ -112,7 +114,11 @@ public partial class PrintSettingsWindow : Window
             if (_settings.DefectMarginTopMm + _settings.DefectLabelHeightMm > _settings.DefectPageHeightMm + 0.01) throw new InvalidOperationException("A altura da etiqueta de defeitos mais a margem superior ultrapassa a página.");
             DialogResult = true;
         }
-        catch (Exception ex) { StatusText.Text = ex.Message; }
+        catch (Exception ex)
+        {
+            foreach (var (property, value) in before) property.SetValue(_settings, value);
+            StatusText.Text = ex.Message;
+        }
     }
 
     private void Cancel_Click(object sender, RoutedEventArgs e) => DialogResult = false;
