@@ -251,7 +251,7 @@ public static class PrinterEngine
         {
             pageNo++;
             var canvas = CreateAssetPage(settings, chunk);
-            byte[] bitmap = RenderMonochrome(canvas, pageW, pageH, settings.AssetRotate180);
+            byte[] bitmap = RenderMonochrome(canvas, pageW, pageH, false); // CreateAssetPage já gira cada etiqueta; girar a página desfaria o giro
             using var ms = new MemoryStream();
             Write(ms, "N\r\n"); Write(ms, $"q{pageW}\r\n");
             Write(ms, LengthCommand(settings.AssetSensorMode, settings.AssetGapOrMarkMm, settings.AssetSensorOffsetMm, pageH));
