@@ -252,6 +252,7 @@ public partial class MainWindow
     {
         if (_current is null) return;
         var test = _current;
+        test.Status = TestStatus.Running; // um "Reprovar" ou "Ignorar" durante a carga tira o teste deste estado, e o fim da carga o respeita
         StageHost.Children.Clear();
         StageHost.Children.Add(Label("DIAGNÓSTICO EM ANDAMENTO"));
         var progress = new ProgressBar { Minimum = 0, Maximum = _settings.StressTestSeconds, Height = 9, Width = 520, Foreground = FindBrush("Purple"), Background = FindBrush("BgCard"), Margin = new Thickness(0, 30, 0, 16) };
@@ -289,6 +290,7 @@ public partial class MainWindow
             await Task.Delay(100);
         }
         cts.Cancel(); try { await Task.WhenAll(workers); } catch (OperationCanceledException) { }
+        if (test.Status != TestStatus.Running) return;
         test.Detail = $"{_settings.StressTestSeconds}s concluídos sem travamento observado; carga {(graphics ? "gráfica WPF" : "CPU limitada")}";
         test.Status = TestStatus.Passed; if (_current == test) RenderCurrent(); UpdateProgress(); SaveSession();
         AutoAdvanceCurrentIfPassed(test.Id);
