@@ -135,6 +135,7 @@ public sealed class StorageDiagnosticService
             var uncorrectable = AtaAttribute(root, 198) ?? Integer(root, "nvme_smart_health_information_log", "media_errors");
             var percentageUsed = ToInt(Integer(root, "nvme_smart_health_information_log", "percentage_used"));
             var critical = Integer(root, "nvme_smart_health_information_log", "critical_warning") ?? 0;
+            if (passed is null && critical == 0) return null; // smartctl não leu o SMART (ex.: sem elevação): fica o resultado do WMI
             var alerts = new List<string>();
             if (passed == false) alerts.Add("SMART reprovado");
             if (critical != 0) alerts.Add($"NVMe critical warning {critical}");
