@@ -172,7 +172,7 @@ public partial class MainWindow
             existing.Device = arrived.Name; existing.Timestamp = DateTime.Now;
             existing.Passed = arrived.Working; existing.Failed = !arrived.Working;
             int validated = _usbPorts.Count(x => x.Passed);
-            _current.Status = existing.Failed ? TestStatus.Failed : TestStatus.Running;
+            _current.Status = _usbPorts.Any(x => x.Failed) ? TestStatus.Failed : TestStatus.Running; // uma porta boa depois não apaga a falha de outra
             _current.Detail = existing.Failed
                 ? $"Porta {existing.Number}: {arrived.Name}, erro do Gerenciador de Dispositivos {arrived.ErrorCode}"
                 : isNewPort ? $"{validated} porta(s) física(s) única(s) responderam; última: porta {existing.Number}, {arrived.Name}"
