@@ -183,8 +183,8 @@ public partial class MainWindow
 
     private void DeviceMonitor_NetworkChanged(IReadOnlyList<NetworkAdapterState> states)
     {
-        _networkStates = states;
-        Dispatcher.InvokeAsync(() => { if (_current?.Id == "network") RenderCurrent(); });
+        // Só a etapa de rede atualiza os adaptadores: a avaliação final usa os que ela validou, não um cabo tirado depois.
+        Dispatcher.InvokeAsync(() => { if (_current?.Id == "network") { _networkStates = states; RenderCurrent(); } });
     }
 
     private void CameraService_FrameReady(BitmapSource bitmap, CameraFrameMetrics metrics) => Dispatcher.InvokeAsync(() =>
