@@ -29,7 +29,9 @@ public partial class MainWindow
         StageHost.Children.Add(Note("Carga, estado e capacidade vêm dos drivers ACPI da bateria e são atualizados pelo Windows."));
         StageHost.Children.Add(ActionButton("↻  Atualizar bateria", async (_, _) =>
         {
+            var test = _current;
             await RefreshHardwareAsync();
+            if (_current != test) return; // o técnico já foi para outra etapa
             _current.Detail = $"{_hardware.BatteryPercent?.ToString() ?? "sem leitura"}% · {_hardware.BatteryState}";
             RenderCurrent();
         }));
