@@ -356,11 +356,12 @@ public sealed class HardwareDiagnosticService
         if (text.Contains("all in one") || text.Contains("all-in-one") || chassis == 13) return EquipmentKind.AllInOne;
         if (text.Contains("mini pc") || text.Contains("mini-pc") || text.Contains("micro pc") || text.Contains("thin client") || text.Contains("tiny")) return EquipmentKind.MiniPc;
         if (text.Contains("gaming") || text.Contains("gamer")) return EquipmentKind.Gamer;
+        var desktopChassis = new[] { 3, 4, 5, 6, 7, 15, 16, 23, 24 }.Contains(chassis);
         if (new[] { 8, 9, 10, 11, 12, 14, 18, 21, 30, 31, 32 }.Contains(chassis) ||
             pcSystemType == "2" ||
-            hints.LastOrDefault() is true && !new[] { 3, 4, 5, 6, 7, 15, 16, 23, 24 }.Contains(chassis)) // bateria (ex.: nobreak USB) não faz de um gabinete desktop um notebook
+            hints.LastOrDefault() is true && !desktopChassis) // bateria (ex.: nobreak USB) não faz de um gabinete desktop um notebook
             return EquipmentKind.Notebook;
-        if (new[] { 3, 4, 5, 6, 7, 15, 16, 23, 24 }.Contains(chassis) ||
+        if (desktopChassis ||
             pcSystemType is "1" or "3" or "4" or "5")
             return EquipmentKind.Desktop;
         return EquipmentKind.Other;
